@@ -145,7 +145,7 @@ namespace AscendedClass
             // Speeds up the pistol animation threefold for 0.2 s if the shot is still being cast
             // after 0.3 s. The stored teleport target is then cleared.
             yield return new WaitForSeconds(0.3f);
-            if (player.CurrentSpellCast == SpellCastType.PistolShot)
+            if (player.CurrentSpellCast == Character.SpellCastType.PistolShot)
             {
                 player.Animator.speed = 3;
                 yield return new WaitForSeconds(0.2f);

@@ -1,4 +1,3 @@
-using Arcane;
 using FensaRa.Apothecary;
 using SideLoader;
 using System;

@@ -5,9 +5,6 @@ using System;
 using UnityEngine;
 using static DraveZa.MiscExtensions;
 using static DraveZa.CodeHandler;
-using UnityEngine.Events;
-using System.Runtime.Remoting.Messaging;
-using UnityEngine.Animations;
 using static UnityEngine.Random;
 using DraveZa;
 
@@ -62,5 +59,9 @@ namespace DraveZa
             secretEffect1 = -2015,
             secretEffect2 = -2016
         }
+
+        public static class CodeHandler { }
+
+        public static class MiscExtensions { }
 
 }

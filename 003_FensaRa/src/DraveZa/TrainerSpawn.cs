@@ -1,6 +1,7 @@
 using SideLoader;
 using System.Collections;
 using UnityEngine;
+using TrainersOfSelrerex;
 
 namespace DraveZa
 {

@@ -1,4 +1,4 @@
-using Arcane;
+using TrainersOfSelrerex;
 using FensaRa.Apothecary;
 using System;
 using System.Collections;
@@ -72,7 +72,7 @@ namespace Lorewalker
             _character.m_animator.SetBool("Falling", false);
             //sometimes we're trapped somewhere so it's not like we can cancel everything but try
             _character.ForceCancel(false, true);
-            _character.m_hurtType = Character.HurtType.None;
+            _character.m_hurtType = Character.HurtType.NONE;
             //stop ragdollin'
             _character.SetRagdollActive(false);
 

@@ -9,6 +9,7 @@ using PastSelf;
 using Lorewalker;
 using WhispererClass;
 using AscendedClass;
+using MadDelayedDamage;
 
 namespace TrainersOfSelrerex
 {

@@ -1,7 +1,6 @@
 using DraveZa;
 using HarmonyLib;
 using SideLoader;
-using SideLoader.Managers;
 using System;
 using System.Collections.Generic;
 using UnityEngine;

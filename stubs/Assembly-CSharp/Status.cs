@@ -153,8 +153,8 @@ public class StatusEffect : EffectSynchronizer
         bool activate = false;
         if (!m_started)
         {
+            // The tick clock starts with the lifespan, so a last tick falls on the frame the status runs out.
             m_started = true;
-            m_sinceTick = 0f;
             activate = RefreshRate <= 0f;
         }
         else if (RefreshRate > 0f && m_sinceTick >= RefreshRate - 1e-4f)

@@ -216,10 +216,12 @@ public class WhispererTests
         }
 
         player.Inventory.TakeItem(ItemManager.Instance.GenerateItemNetwork(Skull), false);
-        Step(1, null, "a");
+        Step(1, "Bring the skull home", "a");
         Assert.Equal(QuestProgress.ProgressState.ONGOING, quest.m_questProgress.m_progressState);
+        int shown = panel.Shown.Count;
         player.Inventory.TakeItem(ItemManager.Instance.GenerateItemNetwork(Skull), false);
         Step(1, null, "a");
+        Assert.Equal(shown, panel.Shown.Count);
         Assert.Single(player.Inventory.QuestKnowledge.m_learnedItems);
 
         SceneManager.LoadScene("Chersonese_Dungeon3");

@@ -176,9 +176,6 @@ namespace WhispererClass
 
         public Quest GetOrGiveQuestToHost()
         {
-			// Adding one stack here means the pickup check, which needs a stack below 1, cannot
-			// start the quest a second time.
-			QuestEventManager.Instance.AddEvent(QE_WhispererStart, 1);//start at one to stop the skull pick up event.
 			Character host = CharacterManager.Instance.GetWorldHostCharacter();
 
             if (host.Inventory.QuestKnowledge.IsItemLearned(QuestID))

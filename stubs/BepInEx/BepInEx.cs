@@ -47,10 +47,6 @@ namespace BepInEx.Logging
         {
             SourceName = sourceName;
         }
-
-        public void LogInfo(object data) { Debug.Log("[Info   :" + SourceName + "] " + data); }
-        public void LogWarning(object data) { Debug.LogWarning("[" + SourceName + "] " + data); }
-        public void LogError(object data) { Debug.LogError("[" + SourceName + "] " + data); }
     }
 }
 

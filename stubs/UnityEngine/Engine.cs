@@ -33,12 +33,9 @@ namespace UnityEngine
     {
         public float speed = 1f;
         private readonly Dictionary<string, bool> m_bools = new Dictionary<string, bool>();
-        private readonly HashSet<string> m_triggers = new HashSet<string>();
 
         public void SetBool(string name, bool value) { m_bools[name] = value; }
-        public bool GetBool(string name) { return m_bools.TryGetValue(name, out bool v) && v; }
-        public void SetTrigger(string name) { m_triggers.Add(name); }
-        public void ResetTrigger(string name) { m_triggers.Remove(name); }
+        public void ResetTrigger(string name) { }
     }
 
     public class Material : Object

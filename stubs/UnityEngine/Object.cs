@@ -218,11 +218,6 @@ namespace UnityEngine
             return m_components.FirstOrDefault(type.IsInstanceOfType);
         }
 
-        public T[] GetComponents<T>()
-        {
-            return m_components.OfType<T>().ToArray();
-        }
-
         public T GetComponentInChildren<T>()
         {
             return GetComponentsInChildren<T>().FirstOrDefault();
@@ -304,20 +299,8 @@ namespace UnityEngine
         public Vector3 position;
         public Quaternion rotation = Quaternion.identity;
 
-        public Vector3 eulerAngles { get { return rotation.eulerAngles; } set { rotation = Quaternion.Euler(value); } }
         public Vector3 forward { get { return rotation * Vector3.forward; } }
-        public Transform parent { get { return m_parent; } set { SetParent(value); } }
-        public int childCount { get { return m_children.Count; } }
-
-        public Transform GetChild(int index)
-        {
-            return m_children[index];
-        }
-
-        public Transform Find(string childName)
-        {
-            return m_children.FirstOrDefault(c => c.name == childName);
-        }
+        public Transform parent { get { return m_parent; } }
 
         public void SetParent(Transform newParent)
         {

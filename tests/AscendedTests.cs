@@ -9,7 +9,7 @@ using Types = DamageType.Types;
 [Collection("Game")]
 public class AscendedTests
 {
-    private const int Transfusion = -2100, Soulbind = -2101, Equilibrium = -2102, SoulShatter = -2103, Collector = -2104, DrainSoul = -2105,
+    private const int Transfusion = -2100, Soulbind = -2101, Equilibrium = -2102, SoulShatter = -2103, Collector = -2104, DrainSoul = -2105, SoulShape = -2106,
         SoulTap = -2107, Gem = -2108, Blink = -2110, LuckyStrike = -2112, HotStreak = -2113, QuickDraw = -2114, Clarity = -2115,
         Leyline = -2117, BoltDraw = -2119, RevealSoul = 8200010, Spark = 8200040, Shot = 8200600, Bullet = 4400080,
         FeatherDodge = 8205130, Acrobatics = 8205450;
@@ -212,6 +212,57 @@ public class AscendedTests
         player.HasHit(null, _damage, Vector3.forward, enemy.transform.position, 0f, false, enemy, 0f);
 
         Assert.Equal(_mana, player.Stats.CurrentMana, 3);
+    }
+
+    [Theory]
+    [InlineData(true, 78f)]
+    [InlineData(false, 80f)]
+    public void SoulShapeAddsManaShareToHitsOnEnemies(bool _aura, float _enemyHealth)
+    {
+        Character player = Player(50f, SoulShape);
+        Character enemy = Enemy();
+        if (_aura)
+        {
+            player.StatusEffectMngr.AddStatusEffect("SoulshapeAura");
+        }
+
+        player.HasHit(null, 20f, Vector3.forward, enemy.transform.position, 0f, false, enemy, 0f);
+
+        Assert.Equal(_enemyHealth, enemy.Stats.CurrentHealth, 3);
+    }
+
+    [Theory]
+    [InlineData(0, 4f)]
+    [InlineData(SoulTap, 8f)]
+    public void SoulstormRestoresManaEachActivation(int _passive, float _mana)
+    {
+        Character player = Player(0f, _passive);
+        StatusEffect aura = ResourcesPrefabManager.Instance.AddStatusEffectPrefab<StatusEffect>("SoulstormAura");
+        PunctualDamageAoE storm = aura.gameObject.AddComponent<PunctualDamageAoE>();
+        storm.SourceID = "com.jalrivan.soulstormaura";
+        storm.DamagesAI = new[] { new DamageType(Types.Ethereal, 2f) };
+
+        player.StatusEffectMngr.AddStatusEffect(aura, player);
+        PlayerLoop.Step(0.02f);
+
+        Assert.Equal(_mana, player.Stats.CurrentMana, 3);
+    }
+
+    [Theory]
+    [InlineData(true, 50f, 50f)]
+    [InlineData(false, 100f, 50f)]
+    [InlineData(false, 20f, 0f)]
+    public void ShatterRecoverRefundsTheShatterOnItsHit(bool _onEnemy, float _damage, float _mana)
+    {
+        Character player = Player(0f);
+        Character enemy = Enemy();
+        (_onEnemy ? enemy : player).StatusEffectMngr.AddStatusEffect("ShatterRecover");
+
+        player.HasHit(null, _damage, Vector3.forward, enemy.transform.position, 0f, false, enemy, 0f);
+        PlayerLoop.Run(5.1f);
+
+        Assert.Equal(_mana, player.Stats.CurrentMana, 3);
+        Assert.Equal(_mana > 0f, Has(player, "ShatterRegen"));
     }
 
     [Theory]

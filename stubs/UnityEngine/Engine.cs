@@ -24,7 +24,6 @@ namespace UnityEngine
     public static class Debug
     {
         public static void Log(object message) { Application.Write(message, LogType.Log); }
-        public static void LogWarning(object message) { Application.Write(message, LogType.Warning); }
         public static void LogError(object message) { Application.Write(message, LogType.Error); }
         public static void LogException(Exception exception) { Application.Write(exception, LogType.Exception); }
     }

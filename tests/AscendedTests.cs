@@ -117,9 +117,11 @@ public class AscendedTests
     [InlineData(0, 40f, 5f, 30f)]
     [InlineData(SoulTap, 40f, 5f, 31f)]
     [InlineData(Soulbind, 3f, 7f, 0f)]
+    [InlineData(Soulbind, 15f, 0f, 0f)]
     public void TransfusionPaysHitsWithMana(int _passive, float _mana, float _healthLost, float _manaLeft)
     {
         Character player = Player(_mana, Transfusion, _passive);
+        player.Stats.SetHealth(60f);
         float health = player.Stats.CurrentHealth;
 
         Enemy().HasHit(null, 10f, Vector3.back, player.transform.position, 0f, false, player, 0f);
@@ -418,12 +420,18 @@ public class AscendedTests
         Assert.Equal(_clearcast ? _fatigue : _fatigue + 1, player.StatusEffectMngr.GetStatusLevel("BoltFatigue"));
     }
 
-    [Fact]
-    public void BoltDrawTeleportsBehindTheLastPistolTargetOnAttack()
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public void BoltDrawTeleportsBehindTheLastPistolTargetOnAttack(bool _swordHeld)
     {
         Character player = Slinger(100f, out Character enemy, BoltDraw);
         enemy.transform.rotation = Quaternion.Euler(0f, 90f, 0f);
         Use(player, Shot);
+        if (!_swordHeld)
+        {
+            player.Inventory.UnequipItem(player.CurrentWeapon, false);
+        }
         PistolHit(player, enemy, new DamageType(Types.Physical, 10f));
         Rewired.Player input = ControlsInput.m_playerInputManager[player.OwnerPlayerSys.PlayerID];
 

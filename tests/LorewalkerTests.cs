@@ -131,13 +131,12 @@ public class LorewalkerTests
             ResourcesPrefabManager.Instance.AddStatusEffectPrefab<StatusEffect>(timed).StartLifespan = 20f;
         }
         AddStatus(player, "Bleeding");
-        player.Stats.m_burntMana = 10f;
         PlayerLoop.Step(0.02f);
 
         alter.Use(player);
         player.transform.position = new Vector3(30f, 0f, 5f);
         player.Stats.ReceiveDamage(40f);
-        player.Stats.m_burntMana = 0f;
+        player.Stats.m_burntMana = 10f;
         player.Stats.UseMana(null, 50f);
         player.Stability = 30f;
         other.Use(player);
@@ -147,7 +146,7 @@ public class LorewalkerTests
 
         PlayerLoop.Run(1f);
         Assert.Equal(Vector3.zero, player.transform.position);
-        Assert.Equal(new[] { 100f, 90f, 10f, 100f, 0f }, new[] { player.Stats.CurrentHealth, player.Stats.CurrentMana, player.Stats.BurntMana, player.Stability, other.m_remainingCooldownTime });
+        Assert.Equal(new[] { 100f, 100f, 0f, 100f, 0f }, new[] { player.Stats.CurrentHealth, player.Stats.CurrentMana, player.Stats.BurntMana, player.Stability, other.m_remainingCooldownTime });
         Assert.InRange(player.StatusEffectMngr.GetStatusEffectOfName("Bleeding").RemainingLifespan, 18.5f, 20f);
         Assert.False(Has(player, "Blessed") || Has(player, "AlterTimeTracker"));
         Assert.InRange(alter.m_remainingCooldownTime, 59f, 60f);

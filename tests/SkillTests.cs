@@ -164,9 +164,13 @@ public class SkillTests
         PlayerLoop.Run(1.1f);
         Assert.True(player.StatusEffectMngr.HasStatusEffect("FlowStat"));
 
-        Equip(player, Sword + 2, Weapon.WeaponType.Axe_2H);
+        Weapon axe = Equip(player, Sword + 2, Weapon.WeaponType.Axe_2H);
         PlayerLoop.Run(1.1f);
         Assert.False(player.StatusEffectMngr.HasStatusEffect("FlowStat"));
+
+        player.Inventory.UnequipItem(axe, false);
+        PlayerLoop.Run(1.1f);
+        Assert.True(player.StatusEffectMngr.HasStatusEffect("FlowStat"));
     }
 
     /// <summary>
@@ -249,6 +253,24 @@ public class SkillTests
 
         Assert.False(player.StatusEffectMngr.HasStatusEffect(HeavyManager.Instance.chargedFX));
         Assert.Equal(_stamina, player.Stats.CurrentStamina);
+    }
+
+    [Fact]
+    public void J12_UnarmedComboFollowUpNeverChargesAndLeavesTheSlotFree()
+    {
+        var (player, sword, ai) = HeavySetup();
+        player.Inventory.UnequipItem(sword, false);
+        HoldAttack(player, 0.02f, () =>
+        {
+            player.NextAttack(0, 0);
+            PlayerLoop.Run(1.5f);
+        });
+        Assert.False(player.StatusEffectMngr.HasStatusEffect(HeavyManager.Instance.chargedFX));
+        Assert.Equal(100f, player.Stats.CurrentStamina);
+
+        player.Inventory.EquipItem(sword, false);
+        HoldAttack(player, 1.5f);
+        Assert.True(player.StatusEffectMngr.HasStatusEffect(HeavyManager.Instance.chargedFX));
     }
 
     [Theory]

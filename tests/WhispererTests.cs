@@ -76,6 +76,8 @@ public class WhispererTests
     [InlineData("Chersonese_Dungeon3", 0f, 0f, 0, true, 0)]
     [InlineData("HallowedDungeonsSmall", 1810f, 30f, 1, true, 1, "jalrivan.madwhisper.upgrader.4")]
     [InlineData("HallowedDungeonsSmall", 0f, 0f, 1, true, 0, "jalrivan.madwhisper.upgrader.4")]
+    [InlineData("AntiqueFieldDungeonsSmall", 2100f, 13f, 1, true, 1, "jalrivan.madwhisper.upgrader.5")]
+    [InlineData("AntiqueFieldDungeonsSmall", 0f, 0f, 1, true, 0, "jalrivan.madwhisper.upgrader.5")]
     [InlineData("ChersoneseDungeonsSmall", 0f, 0f, 0, false, 0, "jalrivan.madwhisper.mystery")]
     [InlineData("ChersoneseDungeonsSmall", 1199f, -1f, 1, true, 1, "jalrivan.madwhisper.mystery", "jalrivan.madwhisper.special.1")]
     public void J7_HiddenTrainersFollowSceneUpgraderAndPosition(string _scene, float _x, float _z, int _skulls, bool _upgrader, int _alerts, params string[] _trainers)

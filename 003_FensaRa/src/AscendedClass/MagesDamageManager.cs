@@ -235,8 +235,9 @@ namespace AscendedClass
                     {
                         // When mana can't cover the cost, all of the current mana is spent and
                         // subtracted one-for-one from the raw damage, not from the cost. For
-                        // example, 10 damage against 3 mana lets 7 damage through.
-                        damageRed = _damage - chara.Stats.CurrentMana;
+                        // example, 10 damage against 3 mana lets 7 damage through, and never
+                        // less than 0.
+                        damageRed = Mathf.Max(0f, _damage - chara.Stats.CurrentMana);
                         chara.Stats.SetMana(0f);
                     }
 
@@ -595,7 +596,7 @@ namespace AscendedClass
                     return;
                 }
 
-                if (((CharacterKnowledge)_dealerChar.Inventory.SkillKnowledge).IsItemLearned(SpellslingerIDs.boltDrawID) && _weapon is ProjectileWeapon && _dealerChar.CurrentWeapon.Type != Weapon.WeaponType.Bow)
+                if (((CharacterKnowledge)_dealerChar.Inventory.SkillKnowledge).IsItemLearned(SpellslingerIDs.boltDrawID) && _weapon is ProjectileWeapon && _weapon.Type != Weapon.WeaponType.Bow)
                 {
                     int _charSlot = MagesDamageManager.Instance.locale.GetSlot(_dealerChar);
                     MagesDamageManager.Instance.teleportChar[_charSlot] = __instance;

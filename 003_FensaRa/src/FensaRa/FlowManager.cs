@@ -31,13 +31,14 @@ namespace FensaRa
             // When the skill is not known, the status is neither added nor removed.
             if (player.Inventory.SkillKnowledge.IsItemLearned(Instance.offHandSpeedID))
             {
-                // True for any of these two-handed types, not only swords.
-                bool isSword = player.CurrentWeapon.Type == Weapon.WeaponType.Axe_2H ||
+                // True for any of these two-handed types, not only swords. An empty main hand is
+                // none of them.
+                bool isSword = player.CurrentWeapon != null && (player.CurrentWeapon.Type == Weapon.WeaponType.Axe_2H ||
                                player.CurrentWeapon.Type == Weapon.WeaponType.FistW_2H ||
                                player.CurrentWeapon.Type == Weapon.WeaponType.Halberd_2H ||
                                player.CurrentWeapon.Type == Weapon.WeaponType.Mace_2H ||
                                player.CurrentWeapon.Type == Weapon.WeaponType.Spear_2H ||
-                               player.CurrentWeapon.Type == Weapon.WeaponType.Sword_2H;
+                               player.CurrentWeapon.Type == Weapon.WeaponType.Sword_2H);
 
                 if (!isSword && player.LeftHandWeapon == null)
                 {

@@ -87,7 +87,8 @@ namespace FensaRa
 
                 if (__instance.Inventory.SkillKnowledge.IsItemLearned(HeavyManager.Instance.heavyHitsID))
                 {
-                    // Combo follow-ups can be charged too, under the same stamina rule.
+                    // Combo follow-ups can be charged too, under the same weapon and stamina rules.
+                    if (__instance.CurrentWeapon == null || __instance.CurrentWeapon.Type == Weapon.WeaponType.Bow) { return; }
                     if (__instance.Stats.CurrentStamina < 1) { return; }
                     int slot = Instance.locale.GetSlot(__instance);
 

@@ -90,12 +90,12 @@ namespace Lorewalker
 
 
             //back to og hp
-            _character.Stats.CurrentHealth = returnHP;
-            _character.Stats.CurrentStamina = returnStam;
-            _character.Stats.CurrentMana = returnMana;
             _character.Stats.m_burntHealth = returnHPburn;
             _character.Stats.m_burntStamina = returnStamBurn;
             _character.Stats.m_burntMana = returnManaBurn;
+            _character.Stats.CurrentHealth = returnHP;
+            _character.Stats.CurrentStamina = returnStam;
+            _character.Stats.CurrentMana = returnMana;
             _character.Stability = returnStability;
             //no, im not gonna even bother with using Effect_ReduceCooldown
             foreach (var skillInfo in CDskills)

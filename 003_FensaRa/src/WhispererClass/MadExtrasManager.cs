@@ -691,7 +691,6 @@ namespace WhispererClass
                         {
                             SkullNotifyFX(test.ControlledCharacter);
                         }
-                        SkullNotifyFX(test.ControlledCharacter);
                     }
 
                     else if (scene == "ChersoneseDungeonsSmall" & upgradeChecker)

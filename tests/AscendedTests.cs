@@ -233,6 +233,19 @@ public class AscendedTests
         Assert.Equal(_enemyHealth, enemy.Stats.CurrentHealth, 3);
     }
 
+    [Fact]
+    public void SoulShapeNeverAddsToHitsTakenWhateverTheMana()
+    {
+        Character player = Player(0f, SoulShape);
+        player.Stats.SetMana(player.Stats.MaxMana);
+        player.StatusEffectMngr.AddStatusEffect("SoulshapeAura");
+        float health = player.Stats.CurrentHealth;
+
+        Enemy().HasHit(null, 10f, Vector3.back, player.transform.position, 0f, false, player, 0f);
+
+        Assert.InRange(health - player.Stats.CurrentHealth, 0f, 10f);
+    }
+
     [Theory]
     [InlineData(0, 4f)]
     [InlineData(SoulTap, 8f)]
@@ -268,10 +281,10 @@ public class AscendedTests
     }
 
     [Theory]
-    [InlineData(true, false, 50f, 40f, 90f)]
-    [InlineData(true, true, 50f, 30f, 90f)]
-    [InlineData(true, false, 5f, 5f, 75f)]
-    [InlineData(false, false, 50f, 50f, 80f)]
+    [InlineData(true, false, 50f, 40f, 100f)]
+    [InlineData(true, true, 50f, 30f, 100f)]
+    [InlineData(true, false, 5f, 5f, 85f)]
+    [InlineData(false, false, 50f, 50f, 90f)]
     public void EquilibriumChargesStaminaCostsInCombatToMana(bool _inCombat, bool _blocking, float _mana, float _manaLeft, float _staminaLeft)
     {
         Character player = Player(_mana, Equilibrium);
@@ -298,6 +311,36 @@ public class AscendedTests
         Assert.True(Has(player, "GunNerfer"));
         Assert.True(Has(player, "Reloader"));
         Assert.Equal(1f, ((Skill)shot).m_remainingCooldownTime);
+    }
+
+    [Fact]
+    public void SplitScreenPartnersShotHitAndGemsActOnThePartner()
+    {
+        Character host = Slinger(100f, out Character enemy);
+        Character partner = CharacterManager.Instance.SpawnCharacter("Partner", true, Vector3.zero);
+        partner.Stats.m_baseMaxMana = 200f;
+        partner.Stats.SetMana(100f);
+        foreach (int id in new[] { QuickDraw, Shot, LuckyStrike, HotStreak, SoulShape })
+        {
+            Learn(partner, id, 0f);
+        }
+        partner.StatusEffectMngr.AddStatusEffect("SoulshapeAura");
+        partner.Stats.m_totalDamageAttack[(int)Types.Ethereal] = 2f;
+        partner.Inventory.ReceiveItemReward(5110100, 1, true);
+        partner.Inventory.ReceiveItemReward(Bullet, 1, false);
+        partner.TargetingSystem.LockedCharacter = enemy;
+
+        Use(partner, Shot);
+        PistolHit(partner, enemy, new DamageType(Types.Physical, 10f));
+        partner.Inventory.ReceiveItemReward(Gem, 11, false);
+        PlayerLoop.Run(0.6f);
+
+        Assert.Equal(86f, partner.Stats.CurrentMana, 3);
+        Assert.Equal(100f, host.Stats.CurrentMana, 3);
+        Assert.Equal(1, partner.StatusEffectMngr.GetStatusLevel("HotStreak"));
+        Assert.False(Has(host, "HotStreak"));
+        Assert.Equal(20f * (1f + 86f * 0.2f / 100f), 100f - enemy.Stats.CurrentHealth, 3);
+        Assert.Equal(1, partner.StatusEffectMngr.GetStatusLevel("UnstableSoulLv"));
     }
 
     [Theory]

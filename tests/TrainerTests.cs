@@ -221,6 +221,9 @@ public class TrainerTests
         PlayerLoop.Run(1.9f);
         Assert.Empty(Trainers());
         PlayerLoop.Run(0.2f);
+        AssertTrainerAt("Mel the Soul Mage", SoulMagePos, "You... you summoned me.");
+        UseRevealSoul(player);
+        PlayerLoop.Run(2.1f);
 
         AssertTrainerAt("Mel the Soul Mage", SoulMagePos, "You... you summoned me.");
     }

@@ -402,8 +402,7 @@ namespace AscendedClass
             if (crit || critFormula.CalculateFinalCritRate(0f) >= 1)
             {
                 int _charSlot;
-                _character = CharacterManager.Instance.GetFirstLocalCharacter();
-                if (_character)
+                if (_character == CharacterManager.Instance.GetFirstLocalCharacter())
                 {
                     _charSlot = 0;
                 }
@@ -617,6 +616,11 @@ namespace AscendedClass
 
                 foreach (PlayerSystem playerSystem in Global.Lobby.PlayersInLobby)
                 {
+                    if (!playerSystem.IsLocalPlayer || playerSystem.PlayerID != _playerID)
+                    {
+                        continue;
+                    }
+
                     Character character = playerSystem.ControlledCharacter;
                     int charSlot = MagesDamageManager.Instance.locale.GetSlot(character);
                     if (((CharacterKnowledge)character.Inventory.SkillKnowledge).IsItemLearned(SpellslingerIDs.boltDrawID) && character.m_locomotionAllowed == true && MagesDamageManager.Instance.teleportChar[charSlot] != null && character.StatusEffectMngr.HasStatusEffect(SpellslingerIDs.gunReloaderID))
@@ -658,8 +662,7 @@ namespace AscendedClass
                     if (_dealerChar.StatusEffectMngr.HasStatusEffect(SpellslingerIDs.gunReloaderID))
                     {
                         int _charSlot;
-                        _dealerChar = MagesDamageManager.Instance.players[0];
-                        if (_dealerChar)
+                        if (_dealerChar == MagesDamageManager.Instance.players[0])
                         {
                             _charSlot = 0;
                         }
@@ -725,9 +728,7 @@ namespace AscendedClass
                             DamageList _damageReD = new DamageList();
                             if (_damage.Contains(DamageType.Types.Physical))
                             {
-                                // Takes the physical amount from the first entry in the list,
-                                // which assumes physical is listed first.
-                                _damageReD.Add(new DamageType(DamageType.Types.Physical, _damage[0].Damage));
+                                _damageReD.Add(new DamageType(DamageType.Types.Physical, _damage[DamageType.Types.Physical].Damage));
                             }
 
                             __instance.Stats.GetMitigatedDamage(null, ref _damageReD, false);
@@ -851,8 +852,8 @@ namespace AscendedClass
 
         /// <summary>
         /// Equilibrium makes stamina costs in combat come out of mana. Blocking doubles the mana
-        /// price. When mana runs short, stamina takes 1.5 times the cost. This prefix returns void,
-        /// so the original UseStamina always runs after it.
+        /// price. When mana runs short, stamina takes 1.5 times the cost. The cost paid here is set
+        /// to 0, so the original UseStamina that runs after it charges nothing more.
         /// </summary>
         [HarmonyPatch(typeof(CharacterStats), "UseStamina", new Type[]
         {
@@ -891,17 +892,20 @@ namespace AscendedClass
                             float num = _staminaConsumed * multiplier;
                             float num2 = _character.Stats.CurrentMana - num;
                             _character.Stats.SetMana(num2);
+                            _staminaConsumed = 0f;
                             return;
                         }
                         else
                         {
                             _character.Stats.AffectStamina(-Mathf.Abs(_staminaConsumed * 1.5f));
+                            _staminaConsumed = 0f;
                             return;
                         }
                     }
                     else
                     {
                         _character.Stats.AffectStamina(-Mathf.Abs(_staminaConsumed * 1f));
+                        _staminaConsumed = 0f;
                     }
                 }
             }
@@ -965,18 +969,19 @@ namespace AscendedClass
                     if (((CharacterKnowledge)__instance.Inventory.SkillKnowledge).IsItemLearned(SoulMageIDs.soulShapeID) && __instance.StatusEffectMngr.HasStatusEffect(SoulMageIDs.soulshapeAuraID))
                     {
                         var multiplier3 = SoulBalance.shapeDmgMult;
-                        if (((CharacterKnowledge)_dealerChar.Inventory.SkillKnowledge).IsItemLearned(SoulMageIDs.soulTapID))
+                        if (((CharacterKnowledge)__instance.Inventory.SkillKnowledge).IsItemLearned(SoulMageIDs.soulTapID))
                         {
                             multiplier3 *= 2;
                         }
 
-                        // Mana values are scaled by 1/500. For example, 250 max mana gives 0.5. At
+                        // Mana values are scaled by 1/500. For example, 250 max mana gives 0.5. Above
+                        // 1 mana, the hit is cut by the multiplier times the missing mana share. At
                         // 1 mana or less, only max mana reduces the hit.
                         float _manaDlt = __instance.Stats.MaxMana / 500;
                         float _manaDlt2 = __instance.Stats.CurrentMana / 500;
                         if (__instance.Stats.CurrentMana > 1f)
                         {
-                            _damage = _damage - _damage * ((_manaDlt * multiplier3) - (_manaDlt2 - multiplier3));
+                            _damage = _damage - _damage * ((_manaDlt * multiplier3) - (_manaDlt2 * multiplier3));
                         }
                         else
                         {
@@ -987,8 +992,7 @@ namespace AscendedClass
                 else if (__instance.IsAI && _dealerChar.IsLocalPlayer)
                 {
                     int _charSlot;
-                    _dealerChar = MagesDamageManager.Instance.players[0];
-                    if (_dealerChar)
+                    if (_dealerChar == MagesDamageManager.Instance.players[0])
                     {
                         _charSlot = 0;
                     }
@@ -1133,8 +1137,7 @@ namespace AscendedClass
 
                 var casty = __instance as Skill;
                 int _charSlot;
-                _character = MagesDamageManager.Instance.players[0];
-                if (_character)
+                if (_character == MagesDamageManager.Instance.players[0])
                 {
                     _charSlot = 0;
                 }
@@ -1302,8 +1305,7 @@ namespace AscendedClass
                 }
 
                 int _charSlot;
-                ___m_character = MagesDamageManager.Instance.players[0];
-                if (___m_character)
+                if (___m_character == MagesDamageManager.Instance.players[0])
                 {
                     _charSlot = 0;
                 }
@@ -1342,8 +1344,7 @@ namespace AscendedClass
                     }
 
                     int _charSlot;
-                    ___m_character = MagesDamageManager.Instance.players[0];
-                    if (___m_character)
+                    if (___m_character == MagesDamageManager.Instance.players[0])
                     {
                         _charSlot = 0;
                     }

@@ -28,6 +28,7 @@ namespace AscendedClass
         /// measures distance from this point.
         /// </summary>
         public Vector3 soulTCoords = new Vector3(-436.5f, -8.6f, -95.8f);
+        private Character soulTrainer;
         //also no longer under a sceneview cause I don't really feel like making it so since I'm pretty sure it's always global
         private IEnumerator SoulTrainerManager(bool active)
         {
@@ -38,7 +39,11 @@ namespace AscendedClass
             //give it a moment to actually load
             yield return new WaitForSeconds(2f);
 
-            SideLoader.SL.GetSLPack(DraveZa.SLPackIDs.ascendSLPack).CharacterTemplates[trainerID].Spawn(trainerPos, trainerRot, (string)UID.Generate(), null);
+            // One summoned trainer at a time; another can come once it is gone with its scene.
+            if (!soulTrainer)
+            {
+                soulTrainer = SideLoader.SL.GetSLPack(DraveZa.SLPackIDs.ascendSLPack).CharacterTemplates[trainerID].Spawn(trainerPos, trainerRot, (string)UID.Generate(), null);
+            }
             yield break;
         }
 

@@ -75,23 +75,23 @@ namespace DraveZa
             SLPack gossipSLPack = SL.GetSLPack(SLPackIDs.gossipSLPack);
 
             // --------- Cierzo Gossip ----------
-            cierzoGossip = apotSLPack.CharacterTemplates[TrainerIDs.gossipCierzo];
+            cierzoGossip = gossipSLPack.CharacterTemplates[TrainerIDs.gossipCierzo];
             cierzoGossip.OnSpawn += CierzoGossipSetup;
 
             // --------- Berg Gossip ----------
-            bergGossip = apotSLPack.CharacterTemplates[TrainerIDs.gossipBerg];
+            bergGossip = gossipSLPack.CharacterTemplates[TrainerIDs.gossipBerg];
             bergGossip.OnSpawn += BergGossipSetup;
 
             // --------- Levant Gossip ----------
-            levantGossip = apotSLPack.CharacterTemplates[TrainerIDs.gossipLevant];
+            levantGossip = gossipSLPack.CharacterTemplates[TrainerIDs.gossipLevant];
             levantGossip.OnSpawn += LevantGossipSetup;
 
             // --------- Monsoon Gossip ----------
-            monsoonGossip = apotSLPack.CharacterTemplates[TrainerIDs.gossipMonsoon];
+            monsoonGossip = gossipSLPack.CharacterTemplates[TrainerIDs.gossipMonsoon];
             monsoonGossip.OnSpawn += MonsoonGossipSetup;
 
             // --------- Harmattan Gossip ----------
-            harmattanGossip = apotSLPack.CharacterTemplates[TrainerIDs.gossipHarmattan];
+            harmattanGossip = gossipSLPack.CharacterTemplates[TrainerIDs.gossipHarmattan];
             harmattanGossip.OnSpawn += HarmattanGossipSetup;
 
             // ======================================================================

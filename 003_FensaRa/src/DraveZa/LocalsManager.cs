@@ -35,7 +35,7 @@ namespace DraveZa
             {
                 foreach (PlayerSystem playerSystem in Global.Lobby.PlayersInLobby)
                 {
-                    if (playerSystem.IsLocalPlayer && playerSystem != players[0])
+                    if (playerSystem.IsLocalPlayer && playerSystem.ControlledCharacter != players[0])
                     {
                         players[1] = playerSystem.ControlledCharacter;
                     }

@@ -326,7 +326,7 @@ namespace FensaRa
         [HarmonyPatch(typeof(CraftingMenu), "GenerateResult")]
         public class CraftingMenu_GenerateResult
         {
-            [HarmonyPrefix]
+            [HarmonyPostfix]
             public static void Postfix(CraftingMenu __instance, ItemReferenceQuantity _result, int resultMultiplier)
             {
                 if (__instance.LocalCharacter == null || !__instance.LocalCharacter.IsLocalPlayer) { return; }

@@ -38,9 +38,7 @@ namespace PastSelf
             {
                 foreach (PlayerSystem playerSystem in Global.Lobby.PlayersInLobby)
                 {
-                    // Compares a PlayerSystem with a Character, so this depends on how those types
-                    // compare.
-                    if (playerSystem.IsLocalPlayer && playerSystem != players[0])
+                    if (playerSystem.IsLocalPlayer && playerSystem.ControlledCharacter != players[0])
                     {
                         players[1] = playerSystem.ControlledCharacter;
                     }

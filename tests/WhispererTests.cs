@@ -92,7 +92,7 @@ public class WhispererTests
 
     /// <summary>
     /// The only test that lets the 5-second check meet a skull owner near a marker: the alert fires
-    /// once per process.
+    /// once per scene load.
     /// </summary>
     [Fact]
     public void J7_NearbyAlertFiresOnceNearAMarker()
@@ -117,9 +117,11 @@ public class WhispererTests
     {
         Character player = Start("Berg", Vector3.zero, 1, _passive ? new[] { Passive } : new int[0]);
 
-        player.Inventory.DropItem(player.Inventory.GetOwnedItems(Skull)[0], null, false);
+        Item skull = player.Inventory.GetOwnedItems(Skull)[0];
+        player.Inventory.DropItem(skull, null, false);
 
         Assert.Equal(_passive, player.Inventory.OwnsItem(Skull));
+        _ = skull.Description;
     }
 
     [Fact]

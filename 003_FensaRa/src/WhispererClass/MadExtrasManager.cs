@@ -335,8 +335,8 @@ namespace WhispererClass
         // change skull description depending on what the player learned!
         void SkullDescriptionModifier(Item item, ref string description)
         {
-            // All other items keep their normal description.
-            if (item.ItemID == whispSkull)
+            // All other items, and a skull no character owns, keep their normal description.
+            if (item.ItemID == whispSkull && item.OwnerCharacter != null)
             {
                 // check if duplicates are owned
                 Character owner = item.OwnerCharacter;
@@ -577,6 +577,8 @@ namespace WhispererClass
 
         void TrainerSpawn()
         {
+            // Each load lets the proximity alert fire once again in the new scene.
+            stopNotify = false;
             // Only the world host spawns trainers, so each one appears once and not once per
             // connected player.
             if (!CharacterManager.Instance.GetWorldHostCharacter().IsLocalPlayer)
@@ -764,8 +766,8 @@ namespace WhispererClass
         }
 
         /// <summary>
-        /// Once set, it blocks every later proximity alert from this manager. Nothing shown clears
-        /// it.
+        /// Once set, it blocks every later proximity alert from this manager until the next scene
+        /// load clears it.
         /// </summary>
         bool stopNotify;
         void NearbyNotification(Character player)

@@ -37,7 +37,7 @@ public class LorewalkerTests
         prefab.StartLifespan = _lifespan;
         prefab.RefreshRate = _refreshRate;
         var damage = prefab.gameObject.AddComponent<PunctualDamage>();
-        damage.SourceID = "TimePlague_" + _identifier;
+        damage.SourceID = _identifier;
         damage.DamagesAI = new[] { new DamageType(DamageType.Types.Decay, 5f) };
         return prefab;
     }

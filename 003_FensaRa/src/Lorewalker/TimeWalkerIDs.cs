@@ -44,7 +44,7 @@ namespace Lorewalker
         /// Family substring shared by every plague; the damage prefix matches on it, so a plague ID
         /// not containing it gets no plague effects.
         /// </summary>
-        public static string TimePlagueFamily = "TimePlague";
+        public static string TimePlagueFamily = "Plague";
         public static string paralyseTimeEffect = "ParalyseTime";
         public static string pandemicEffect = "PandemicEffect";
 

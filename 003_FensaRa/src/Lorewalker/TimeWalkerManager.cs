@@ -217,9 +217,8 @@ namespace Lorewalker
                     }
                 }
 
-                // Only one frame's deltaTime is added per 0.25s tick, so castTime grows far slower
-                // than real time and the 5 cap is seldom what ends the channel.
-                castTime += 1f * Time.deltaTime;
+                // Each tick adds the 0.25s it waited, so castTime follows the channel's real length.
+                castTime += 0.25f;
             }
             player.StatusEffectMngr.RemoveStatusWithIdentifierName(TimeWalkerIDs.forwardEffect);
             // A 2x recovery for one second, then normal speed.

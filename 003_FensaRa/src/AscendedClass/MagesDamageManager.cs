@@ -122,11 +122,11 @@ namespace AscendedClass
 
                 // Clears any crit flag left over from before the load.
                 Instance.gunCrit[_charSlot] = false;
-                if (((CharacterKnowledge)character.Inventory.SkillKnowledge).IsItemLearned(SpellslingerIDs.quickDrawID))
+                if (character.Inventory.SkillKnowledge.IsItemLearned(SpellslingerIDs.quickDrawID))
                 {
                     Instance.StartCoroutine(Instance.ReloadChecker(character, 0.5f));
                 }
-                if (((CharacterKnowledge)character.Inventory.SkillKnowledge).IsItemLearned(SoulMageIDs.soulbindID))
+                if (character.Inventory.SkillKnowledge.IsItemLearned(SoulMageIDs.soulbindID))
                 {
                     // A Soulbind character whose max health has fallen under 10 gets its mana
                     // cleared and is resurrected before mana trading restarts.
@@ -218,9 +218,9 @@ namespace AscendedClass
         private float manaShieldAbsorb(float _damage, Character chara)
         {
             var damageRed = _damage;
-            if (((CharacterKnowledge)chara.Inventory.SkillKnowledge).IsItemLearned(SoulMageIDs.transfusionID))
+            if (chara.Inventory.SkillKnowledge.IsItemLearned(SoulMageIDs.transfusionID))
             {
-                if (((CharacterKnowledge)chara.Inventory.SkillKnowledge).IsItemLearned(SoulMageIDs.soulbindID))
+                if (chara.Inventory.SkillKnowledge.IsItemLearned(SoulMageIDs.soulbindID))
                 {
                     // With Soulbind, the whole hit is paid in mana. For example, 10 damage with
                     // manaShieldMult 2 costs 20 mana, and the player takes nothing.
@@ -245,7 +245,7 @@ namespace AscendedClass
                 }
 
                 float cost2;
-                if (((CharacterKnowledge)chara.Inventory.SkillKnowledge).IsItemLearned(SoulMageIDs.soulTapID))
+                if (chara.Inventory.SkillKnowledge.IsItemLearned(SoulMageIDs.soulTapID))
                 {
                     // Only half of the hit is shielded. For example, 10 damage with a multiplier
                     // of 1 costs 5 mana, and 5 damage still lands.
@@ -357,7 +357,7 @@ namespace AscendedClass
 
                 _player.StatusEffectMngr.RemoveStatusWithIdentifierName(SoulMageIDs.soulCaptorID);
                 _player.Inventory.ReceiveItemReward(SoulMageIDs.soulgemID, num, false);
-                if (!((CharacterKnowledge)_player.Inventory.SkillKnowledge).IsItemLearned(SoulMageIDs.soulTapID))
+                if (!_player.Inventory.SkillKnowledge.IsItemLearned(SoulMageIDs.soulTapID))
                 {
                     // Only one refund routine runs per slot. The running one is stopped before a
                     // new one starts, so refunds never stack.
@@ -392,7 +392,7 @@ namespace AscendedClass
                 var charTarget = (_character.TargetingSystem?.LockedCharacter?.Stats);
                 // Health is compared as a fraction. For example, 95 of 100 is exactly 0.95 and
                 // counts.
-                crit = (charTarget.CurrentHealth / charTarget.MaxHealth >= 0.95f) && ((CharacterKnowledge)_character.Inventory.SkillKnowledge).IsItemLearned(SpellslingerIDs.luckyStrikeID);
+                crit = (charTarget.CurrentHealth / charTarget.MaxHealth >= 0.95f) && _character.Inventory.SkillKnowledge.IsItemLearned(SpellslingerIDs.luckyStrikeID);
             }
             else
             {
@@ -413,7 +413,7 @@ namespace AscendedClass
 
                 if (crit || critFormula.ShouldCrit())
                 {
-                    if (!((CharacterKnowledge)_character.Inventory.SkillKnowledge).IsItemLearned(SpellslingerIDs.leylineBulletsID))
+                    if (!_character.Inventory.SkillKnowledge.IsItemLearned(SpellslingerIDs.leylineBulletsID))
                     {
                         _character.Inventory.RemoveItem(VanillaIDs.baseBulletID, 1);
                     }
@@ -459,7 +459,7 @@ namespace AscendedClass
         /// </summary>
         public void SlingerCritBuffManager(Character chara)
         {
-            if (((CharacterKnowledge)chara.Inventory.SkillKnowledge).IsItemLearned(SpellslingerIDs.hotStreakID))
+            if (chara.Inventory.SkillKnowledge.IsItemLearned(SpellslingerIDs.hotStreakID))
             {
                 if (chara.StatusEffectMngr.HasStatusEffect(SpellslingerIDs.streakBuffID) == false || chara.StatusEffectMngr.GetStatusLevel(SpellslingerIDs.streakBuffID) < 3)
                 {
@@ -467,7 +467,7 @@ namespace AscendedClass
                 }
                 else if (chara.StatusEffectMngr.HasStatusEffect(SpellslingerIDs.streakBuffID) == true && chara.StatusEffectMngr.GetStatusLevel(SpellslingerIDs.streakBuffID) >= 3)
                 {
-                    if (((CharacterKnowledge)chara.Inventory.SkillKnowledge).IsItemLearned(SpellslingerIDs.clarityID))
+                    if (chara.Inventory.SkillKnowledge.IsItemLearned(SpellslingerIDs.clarityID))
                     {
                         chara.StatusEffectMngr.AddStatusEffect(SpellslingerIDs.clearcastBuffID);
                     }
@@ -595,7 +595,7 @@ namespace AscendedClass
                     return;
                 }
 
-                if (((CharacterKnowledge)_dealerChar.Inventory.SkillKnowledge).IsItemLearned(SpellslingerIDs.boltDrawID) && _weapon is ProjectileWeapon && _weapon.Type != Weapon.WeaponType.Bow)
+                if (_dealerChar.Inventory.SkillKnowledge.IsItemLearned(SpellslingerIDs.boltDrawID) && _weapon is ProjectileWeapon && _weapon.Type != Weapon.WeaponType.Bow)
                 {
                     int _charSlot = MagesDamageManager.Instance.locale.GetSlot(_dealerChar);
                     MagesDamageManager.Instance.teleportChar[_charSlot] = __instance;
@@ -623,7 +623,7 @@ namespace AscendedClass
 
                     Character character = playerSystem.ControlledCharacter;
                     int charSlot = MagesDamageManager.Instance.locale.GetSlot(character);
-                    if (((CharacterKnowledge)character.Inventory.SkillKnowledge).IsItemLearned(SpellslingerIDs.boltDrawID) && character.m_locomotionAllowed == true && MagesDamageManager.Instance.teleportChar[charSlot] != null && character.StatusEffectMngr.HasStatusEffect(SpellslingerIDs.gunReloaderID))
+                    if (character.Inventory.SkillKnowledge.IsItemLearned(SpellslingerIDs.boltDrawID) && character.m_locomotionAllowed == true && MagesDamageManager.Instance.teleportChar[charSlot] != null && character.StatusEffectMngr.HasStatusEffect(SpellslingerIDs.gunReloaderID))
                     {
                         float num2 = 0f;
                         if (character.Stats.CurrentMana >= num2)
@@ -721,7 +721,7 @@ namespace AscendedClass
                     // mitigated by the target's resistances, and raw damage is counted in full.
                     // ManaLimit blocks this until that status ends, so each application grants
                     // mana once.
-                    if (((CharacterKnowledge)_dealerChar.Inventory.SkillKnowledge).IsItemLearned(SoulMageIDs.soulTapID) && !_dealerChar.StatusEffectMngr.HasStatusEffect(SoulMageIDs.ManaLimitID))
+                    if (_dealerChar.Inventory.SkillKnowledge.IsItemLearned(SoulMageIDs.soulTapID) && !_dealerChar.StatusEffectMngr.HasStatusEffect(SoulMageIDs.ManaLimitID))
                     {
                         if (_damage.Contains(DamageType.Types.Physical) || _damage.Contains(DamageType.Types.Raw))
                         {
@@ -770,7 +770,7 @@ namespace AscendedClass
                 if (__instance.SourceID.Contains(SoulMageIDs.soulstormSourceID))
                 {
                     float _restoration = SoulBalance.soulstormRestore;
-                    if (((CharacterKnowledge)_playerCharacter.Inventory.SkillKnowledge).IsItemLearned(SoulMageIDs.soulTapID))
+                    if (_playerCharacter.Inventory.SkillKnowledge.IsItemLearned(SoulMageIDs.soulTapID))
                     {
                         _restoration *= 2;
                     }
@@ -841,7 +841,7 @@ namespace AscendedClass
                 Character _character = __instance.m_character;
                 // With Soulbind, every loss of health is zeroed here and sent through
                 // ReceiveDamage instead, so the mana shield patch sees it too.
-                if (_character.IsLocalPlayer && _quantity < 0f && ((CharacterKnowledge)_character.Inventory.SkillKnowledge).IsItemLearned(SoulMageIDs.soulbindID))
+                if (_character.IsLocalPlayer && _quantity < 0f && _character.Inventory.SkillKnowledge.IsItemLearned(SoulMageIDs.soulbindID))
                 {
                     float receivedDamage = Mathf.Abs(_quantity);
                     _quantity = 0f;
@@ -872,7 +872,7 @@ namespace AscendedClass
                 }
 
                 float multiplier = 1f;
-                if (((CharacterKnowledge)_character.Inventory.SkillKnowledge).IsItemLearned(SoulMageIDs.equilibriumID))
+                if (_character.Inventory.SkillKnowledge.IsItemLearned(SoulMageIDs.equilibriumID))
                 {
                     if (_character.InCombat)
                     {
@@ -925,7 +925,7 @@ namespace AscendedClass
                 // Sprinting with Equilibrium in combat draws the sprint cost from mana each frame,
                 // scaled by deltaTime, while mana is at least 1.5. Below that, or out of combat,
                 // stamina pays the cost.
-                if (___m_character.Sprinting && ((CharacterKnowledge)___m_character.Inventory.SkillKnowledge).IsItemLearned(SoulMageIDs.equilibriumID))
+                if (___m_character.Sprinting && ___m_character.Inventory.SkillKnowledge.IsItemLearned(SoulMageIDs.equilibriumID))
                 {
                     if (___m_character.InCombat)
                     {
@@ -966,10 +966,10 @@ namespace AscendedClass
                 }
                 else if (__instance.IsLocalPlayer)
                 {
-                    if (((CharacterKnowledge)__instance.Inventory.SkillKnowledge).IsItemLearned(SoulMageIDs.soulShapeID) && __instance.StatusEffectMngr.HasStatusEffect(SoulMageIDs.soulshapeAuraID))
+                    if (__instance.Inventory.SkillKnowledge.IsItemLearned(SoulMageIDs.soulShapeID) && __instance.StatusEffectMngr.HasStatusEffect(SoulMageIDs.soulshapeAuraID))
                     {
                         var multiplier3 = SoulBalance.shapeDmgMult;
-                        if (((CharacterKnowledge)__instance.Inventory.SkillKnowledge).IsItemLearned(SoulMageIDs.soulTapID))
+                        if (__instance.Inventory.SkillKnowledge.IsItemLearned(SoulMageIDs.soulTapID))
                         {
                             multiplier3 *= 2;
                         }
@@ -1001,10 +1001,10 @@ namespace AscendedClass
                         _charSlot = 1;
                     }
 
-                    if (((CharacterKnowledge)_dealerChar.Inventory.SkillKnowledge).IsItemLearned(SoulMageIDs.soulShapeID) && _dealerChar.StatusEffectMngr.HasStatusEffect(SoulMageIDs.soulshapeAuraID) && _dealerChar.Stats.CurrentMana > 1f)
+                    if (_dealerChar.Inventory.SkillKnowledge.IsItemLearned(SoulMageIDs.soulShapeID) && _dealerChar.StatusEffectMngr.HasStatusEffect(SoulMageIDs.soulshapeAuraID) && _dealerChar.Stats.CurrentMana > 1f)
                     {
                         var multiplier2 = SoulBalance.shapeDmgMult;
-                        if (((CharacterKnowledge)_dealerChar.Inventory.SkillKnowledge).IsItemLearned(SoulMageIDs.soulTapID))
+                        if (_dealerChar.Inventory.SkillKnowledge.IsItemLearned(SoulMageIDs.soulTapID))
                         {
                             multiplier2 *= 2;
                         }
@@ -1047,7 +1047,7 @@ namespace AscendedClass
                         __instance.StatusEffectMngr.RemoveStatusWithIdentifierName(SpellslingerIDs.spellboundAuraID);
                     }
 
-                    if (__instance.StatusEffectMngr.HasStatusEffect(SoulMageIDs.drainingEnemyAuraID) && ((CharacterKnowledge)_dealerChar.Inventory.SkillKnowledge).IsItemLearned(SoulMageIDs.drainSoulID))
+                    if (__instance.StatusEffectMngr.HasStatusEffect(SoulMageIDs.drainingEnemyAuraID) && _dealerChar.Inventory.SkillKnowledge.IsItemLearned(SoulMageIDs.drainSoulID))
                     {
                         float manaGen;
                         // Mana gained from a drained enemy equals the damage dealt, capped at
@@ -1108,7 +1108,7 @@ namespace AscendedClass
             {
                 // Out of combat with Collector, Reveal Soul counts as affordable even at zero
                 // mana, which pairs with the refund in Item.Use.
-                if (__instance.ItemID == VanillaIDs.revealSoulID && !__instance.OwnerCharacter.InCombat && ((CharacterKnowledge)__instance.OwnerCharacter.Inventory.SkillKnowledge).IsItemLearned(SoulMageIDs.collectorID))
+                if (__instance.ItemID == VanillaIDs.revealSoulID && !__instance.OwnerCharacter.InCombat && __instance.OwnerCharacter.Inventory.SkillKnowledge.IsItemLearned(SoulMageIDs.collectorID))
                 {
                     __result = true;
                     return false;
@@ -1151,9 +1151,9 @@ namespace AscendedClass
                     MagesDamageManager.Instance.StartCoroutine(MagesDamageManager.Instance.UnstableChecker(_character, __instance.ItemID, _charSlot, 0.5f));
                 }
 
-                if (__instance.ItemID == SoulMageIDs.soulShatterID && ((CharacterKnowledge)_character.Inventory.SkillKnowledge).IsItemLearned(SoulMageIDs.collectorID))
+                if (__instance.ItemID == SoulMageIDs.soulShatterID && _character.Inventory.SkillKnowledge.IsItemLearned(SoulMageIDs.collectorID))
                 {
-                    if (((CharacterKnowledge)_character.Inventory.SkillKnowledge).IsItemLearned(SoulMageIDs.soulTapID))
+                    if (_character.Inventory.SkillKnowledge.IsItemLearned(SoulMageIDs.soulTapID))
                     {
                         float finalCostReduced = _character.Stats.GetFinalManaConsumption(null, casty.ManaCost);
                         if (_character.Stats.CurrentMana >= finalCostReduced / 2)
@@ -1176,7 +1176,7 @@ namespace AscendedClass
                 {
                     // Out of combat, Collector refunds the full Reveal Soul cost after 1.5 s. Soul
                     // Tap adds revealSoulManaRestore on top after 1.8 s.
-                    if (!_character.InCombat && ((CharacterKnowledge)_character.Inventory.SkillKnowledge).IsItemLearned(SoulMageIDs.collectorID))
+                    if (!_character.InCombat && _character.Inventory.SkillKnowledge.IsItemLearned(SoulMageIDs.collectorID))
                     {
                         if (_character.Stats.CurrentMana >= casty.ManaCost)
                         {
@@ -1185,7 +1185,7 @@ namespace AscendedClass
                         }
                     }
 
-                    if (__instance.OwnerCharacter.InCombat == false && ((CharacterKnowledge)__instance.OwnerCharacter.Inventory.SkillKnowledge).IsItemLearned(SoulMageIDs.soulTapID))
+                    if (__instance.OwnerCharacter.InCombat == false && __instance.OwnerCharacter.Inventory.SkillKnowledge.IsItemLearned(SoulMageIDs.soulTapID))
                     {
                         MagesDamageManager.Instance.StartCoroutine(MagesDamageManager.revealMana(__instance.OwnerCharacter, SoulBalance.revealSoulManaRestore, 1.8f));
                     }
@@ -1207,9 +1207,9 @@ namespace AscendedClass
                     }
                 }
 
-                if (((CharacterKnowledge)_character.Inventory.SkillKnowledge).IsItemLearned(SpellslingerIDs.quickDrawID) && __instance.ItemID == VanillaIDs.baseShotID)
+                if (_character.Inventory.SkillKnowledge.IsItemLearned(SpellslingerIDs.quickDrawID) && __instance.ItemID == VanillaIDs.baseShotID)
                 {
-                    if (((CharacterKnowledge)_character.Inventory.SkillKnowledge).IsItemLearned(SpellslingerIDs.boltDrawID))
+                    if (_character.Inventory.SkillKnowledge.IsItemLearned(SpellslingerIDs.boltDrawID))
                     {
                         int _charSlot3 = MagesDamageManager.Instance.locale.GetSlot(_character);
                         MagesDamageManager.Instance.StartCoroutine(MagesDamageManager.ShotSpeed(_character, _charSlot3));
@@ -1222,7 +1222,7 @@ namespace AscendedClass
                     }
 
                     float cost = SpellslingerBalance.quickDrawCost;
-                    if (((CharacterKnowledge)_character.Inventory.SkillKnowledge).IsItemLearned(SpellslingerIDs.leylineBulletsID))
+                    if (_character.Inventory.SkillKnowledge.IsItemLearned(SpellslingerIDs.leylineBulletsID))
                     {
                         cost = SpellslingerBalance.leylineBulletsCost;
                     }
@@ -1281,7 +1281,7 @@ namespace AscendedClass
 
                 // Equipping a left-hand item with Quick Draw learned schedules a reload check
                 // after 0.5 s.
-                if (((CharacterKnowledge)__instance.SkillKnowledge).IsItemLearned(SpellslingerIDs.quickDrawID) && _itemToEquip.EquipSlot == EquipmentSlot.EquipmentSlotIDs.LeftHand)
+                if (__instance.SkillKnowledge.IsItemLearned(SpellslingerIDs.quickDrawID) && _itemToEquip.EquipSlot == EquipmentSlot.EquipmentSlotIDs.LeftHand)
                 {
                     MagesDamageManager.Instance.StartCoroutine(MagesDamageManager.Instance.ReloadChecker(___m_character, 0.5f));
                 }
@@ -1430,7 +1430,7 @@ namespace AscendedClass
             public static bool Prefix(Character __instance, Vector3 _direction)
             {
                 Character _character = __instance;
-                if (!((CharacterKnowledge)_character.Inventory.SkillKnowledge).IsItemLearned(SpellslingerIDs.blinkID))
+                if (!_character.Inventory.SkillKnowledge.IsItemLearned(SpellslingerIDs.blinkID))
                 {
                     return true;
                 }
@@ -1455,12 +1455,12 @@ namespace AscendedClass
                         manaCost2 = SpellslingerBalance.boltRushCost;
                     }
 
-                    if (((CharacterKnowledge)_character.Inventory.SkillKnowledge).IsItemLearned(VanillaIDs.featherDodgeID))
+                    if (_character.Inventory.SkillKnowledge.IsItemLearned(VanillaIDs.featherDodgeID))
                     {
                         manaCost2 /= 2f;
                     }
 
-                    if (((CharacterKnowledge)_character.Inventory.SkillKnowledge).IsItemLearned(VanillaIDs.acrobaticsID))
+                    if (_character.Inventory.SkillKnowledge.IsItemLearned(VanillaIDs.acrobaticsID))
                     {
                         manaCost2 *= 1.5f;
                     }

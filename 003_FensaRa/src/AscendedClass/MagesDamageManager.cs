@@ -224,11 +224,10 @@ namespace AscendedClass
                 {
                     // With Soulbind, the whole hit is paid in mana. For example, 10 damage with
                     // manaShieldMult 2 costs 20 mana, and the player takes nothing.
-                    var cost3 = _damage * SoulBalance.manaShieldMult;
-                    if (chara.Stats.CurrentMana >= cost3)
+                    var soulbindCost = _damage * SoulBalance.manaShieldMult;
+                    if (chara.Stats.CurrentMana >= soulbindCost)
                     {
-                        var num3 = chara.Stats.CurrentMana - cost3;
-                        chara.Stats.SetMana(num3);
+                        chara.Stats.SetMana(chara.Stats.CurrentMana - soulbindCost);
                         damageRed = 0f;
                     }
                     else
@@ -244,22 +243,21 @@ namespace AscendedClass
                     return damageRed;
                 }
 
-                float cost2;
+                float shieldCost;
                 if (chara.Inventory.SkillKnowledge.IsItemLearned(SoulMageIDs.soulTapID))
                 {
                     // Only half of the hit is shielded. For example, 10 damage with a multiplier
                     // of 1 costs 5 mana, and 5 damage still lands.
-                    cost2 = _damage * 0.5f * SoulBalance.tapShieldMult;
+                    shieldCost = _damage * 0.5f * SoulBalance.tapShieldMult;
                 }
                 else
                 {
-                    cost2 = _damage * 0.5f * SoulBalance.smallShieldMult;
+                    shieldCost = _damage * 0.5f * SoulBalance.smallShieldMult;
                 }
 
-                if (chara.Stats.CurrentMana >= cost2)
+                if (chara.Stats.CurrentMana >= shieldCost)
                 {
-                    var num2 = chara.Stats.CurrentMana - cost2;
-                    chara.Stats.SetMana(num2);
+                    chara.Stats.SetMana(chara.Stats.CurrentMana - shieldCost);
                     damageRed = _damage * 0.5f;
                 }
                 else
@@ -310,8 +308,7 @@ namespace AscendedClass
         {
             if ((_character.LeftHandWeapon?.FirstImbue) != null)
             {
-                var bulletImbue = _character.LeftHandWeapon.FirstImbue.ImbuedEffectPrefab.PresetID;
-                bulletType[charSlot] = bulletImbue;
+                bulletType[charSlot] = _character.LeftHandWeapon.FirstImbue.ImbuedEffectPrefab.PresetID;
                 base.StartCoroutine(this.BulletReset(charSlot));
                 return;
             }
@@ -337,26 +334,26 @@ namespace AscendedClass
 
             if (_player.StatusEffectMngr.HasStatusEffect(SoulMageIDs.soulCaptorID) == true)
             {
-                int num;
+                int gems;
 
                 // Random.Range with int arguments excludes the upper bound, so rng is 0 to 9.
                 // Values 0–4 give 1 gem (50%), 5–8 give 2 (40%), and 9 gives 3 (10%).
                 var rng = UnityEngine.Random.Range(0, 10);
                 if (rng < 5)
                 {
-                    num = 1;
+                    gems = 1;
                 }
                 else if (rng > 8)
                 {
-                    num = 3;
+                    gems = 3;
                 }
                 else
                 {
-                    num = 2;
+                    gems = 2;
                 }
 
                 _player.StatusEffectMngr.RemoveStatusWithIdentifierName(SoulMageIDs.soulCaptorID);
-                _player.Inventory.ReceiveItemReward(SoulMageIDs.soulgemID, num, false);
+                _player.Inventory.ReceiveItemReward(SoulMageIDs.soulgemID, gems, false);
                 if (!_player.Inventory.SkillKnowledge.IsItemLearned(SoulMageIDs.soulTapID))
                 {
                     // Only one refund routine runs per slot. The running one is stopped before a
@@ -389,10 +386,10 @@ namespace AscendedClass
             var crit = false;
             if (_character.TargetingSystem.Locked)
             {
-                var charTarget = (_character.TargetingSystem?.LockedCharacter?.Stats);
+                var targetStats = _character.TargetingSystem?.LockedCharacter?.Stats;
                 // Health is compared as a fraction. For example, 95 of 100 is exactly 0.95 and
                 // counts.
-                crit = (charTarget.CurrentHealth / charTarget.MaxHealth >= 0.95f) && _character.Inventory.SkillKnowledge.IsItemLearned(SpellslingerIDs.luckyStrikeID);
+                crit = (targetStats.CurrentHealth / targetStats.MaxHealth >= 0.95f) && _character.Inventory.SkillKnowledge.IsItemLearned(SpellslingerIDs.luckyStrikeID);
             }
             else
             {
@@ -446,8 +443,8 @@ namespace AscendedClass
         {
             if (addAmmo == true)
             {
-                var haste = ItemManager.Instance.GenerateItemNetwork(VanillaIDs.baseBulletID);
-                _character.Inventory.TakeItem(haste, false);
+                var bullet = ItemManager.Instance.GenerateItemNetwork(VanillaIDs.baseBulletID);
+                _character.Inventory.TakeItem(bullet, false);
             }
             _character.StatusEffectMngr.AddStatusEffect(SpellslingerIDs.gunReloaderID);
         }
@@ -481,10 +478,9 @@ namespace AscendedClass
         /// Removes Unstable Soul, waits, then re-applies it from the current gem count. This way
         /// the status always matches the inventory after a change.
         /// </summary>
-        private IEnumerator UnstableChecker(Character player, int xItem, int charSlot, float timer)
+        private IEnumerator UnstableChecker(Character player, int itemID, int charSlot, float timer)
         {
-            var exes = player.StatusEffectMngr.HasStatusEffect(SoulMageIDs.unstableSoulID);
-            if (exes == true)
+            if (player.StatusEffectMngr.HasStatusEffect(SoulMageIDs.unstableSoulID))
             {
                 player.StatusEffectMngr.RemoveStatusWithIdentifierName(SoulMageIDs.unstableSoulID);
             }
@@ -546,9 +542,9 @@ namespace AscendedClass
         /// </summary>
         private void SendDodge(Character self, float manaCost, Vector3 _direction)
         {
-            float num = (float)SideLoader.At.GetField(self.Stats, "m_mana");
-            float manaCost3 = self.Stats.GetFinalManaConsumption(new Tag[3], manaCost);
-            if ((self.StatusEffectMngr.HasStatusEffect(FensaRa.Apothecary.ApothecaryIDs.borrowEffectID) && self.Stats.CurrentStamina >= manaCost * FensaRa.Apothecary.ApothecaryBalance.borrowCostMult) || num >= manaCost3)
+            float mana = (float)SideLoader.At.GetField(self.Stats, "m_mana");
+            float finalManaCost = self.Stats.GetFinalManaConsumption(new Tag[3], manaCost);
+            if ((self.StatusEffectMngr.HasStatusEffect(FensaRa.Apothecary.ApothecaryIDs.borrowEffectID) && self.Stats.CurrentStamina >= manaCost * FensaRa.Apothecary.ApothecaryBalance.borrowCostMult) || mana >= finalManaCost)
             {
                 // Clears the in-action dodge allowance and cancels the current action before the
                 // dodge trigger is sent, so the dodge is not swallowed by an ongoing cast.
@@ -625,15 +621,15 @@ namespace AscendedClass
                     int charSlot = MagesDamageManager.Instance.locale.GetSlot(character);
                     if (character.Inventory.SkillKnowledge.IsItemLearned(SpellslingerIDs.boltDrawID) && character.m_locomotionAllowed == true && MagesDamageManager.Instance.teleportChar[charSlot] != null && character.StatusEffectMngr.HasStatusEffect(SpellslingerIDs.gunReloaderID))
                     {
-                        float num2 = 0f;
-                        if (character.Stats.CurrentMana >= num2)
+                        float manaCost = 0f;
+                        if (character.Stats.CurrentMana >= manaCost)
                         {
                             character.StatusEffectMngr.AddStatusEffect(SpellslingerIDs.teleportAttackID);
                             // Lands one unit behind the target's facing direction and takes the
                             // target's rotation. The stored target is cleared whether or not the
                             // teleport happens.
-                            Vector3 a2 = MagesDamageManager.Instance.teleportChar[charSlot].transform.position - MagesDamageManager.Instance.teleportChar[charSlot].transform.forward;
-                            character.Teleport(a2, MagesDamageManager.Instance.teleportChar[charSlot].transform.rotation);
+                            Vector3 behindTarget = MagesDamageManager.Instance.teleportChar[charSlot].transform.position - MagesDamageManager.Instance.teleportChar[charSlot].transform.forward;
+                            character.Teleport(behindTarget, MagesDamageManager.Instance.teleportChar[charSlot].transform.rotation);
                             if (!character.StatusEffectMngr.HasStatusEffect(SpellslingerIDs.clearcastBuffID))
                             {
                                 character.StatusEffectMngr.AddStatusEffect(SpellslingerIDs.boltFatigueID);
@@ -672,32 +668,32 @@ namespace AscendedClass
                         }
 
                         DamageType.Types damageType = DamageType.Types.Physical;
-                        int num;
+                        int typeIndex;
                         if (_damage.Contains(DamageType.Types.Electric))
                         {
                             damageType = DamageType.Types.Electric;
                             MagesDamageManager.Instance.bulletType[_charSlot] = 1;
-                            num = 3;
+                            typeIndex = 3;
                         }
                         else if (_damage.Contains(DamageType.Types.Decay))
                         {
                             damageType = DamageType.Types.Decay;
-                            num = 2;
+                            typeIndex = 2;
                         }
                         else if (_damage.Contains(DamageType.Types.Frost))
                         {
                             damageType = DamageType.Types.Frost;
-                            num = 4;
+                            typeIndex = 4;
                         }
                         else if (_damage.Contains(DamageType.Types.Fire))
                         {
                             damageType = DamageType.Types.Fire;
-                            num = 5;
+                            typeIndex = 5;
                         }
                         else
                         {
                             damageType = DamageType.Types.Ethereal;
-                            num = 1;
+                            typeIndex = 1;
                         }
 
                         // Replaces the pistol hit with one damage type that matches the first
@@ -705,7 +701,7 @@ namespace AscendedClass
                         // Ethereal as the fallback. The total is scaled by the dealer's attack
                         // modifier at the matching index in m_totalDamageAttack. Clearing the list
                         // first drops every other type the hit carried.
-                        float _damageFin = _damage.TotalDamage * _dealerChar.Stats.m_totalDamageAttack[num];
+                        float _damageFin = _damage.TotalDamage * _dealerChar.Stats.m_totalDamageAttack[typeIndex];
                         if (_dealerChar.StatusEffectMngr.HasStatusEffect(SpellslingerIDs.gunNerferID))
                         {
                             // A shot fired without a crit carries the nerf status, so its damage
@@ -725,20 +721,20 @@ namespace AscendedClass
                     {
                         if (_damage.Contains(DamageType.Types.Physical) || _damage.Contains(DamageType.Types.Raw))
                         {
-                            DamageList _damageReD = new DamageList();
+                            DamageList _physicalDamage = new DamageList();
                             if (_damage.Contains(DamageType.Types.Physical))
                             {
-                                _damageReD.Add(new DamageType(DamageType.Types.Physical, _damage[DamageType.Types.Physical].Damage));
+                                _physicalDamage.Add(new DamageType(DamageType.Types.Physical, _damage[DamageType.Types.Physical].Damage));
                             }
 
-                            __instance.Stats.GetMitigatedDamage(null, ref _damageReD, false);
-                            float _damagePure = 0;
+                            __instance.Stats.GetMitigatedDamage(null, ref _physicalDamage, false);
+                            float _rawDamage = 0;
                             if (_damage.Contains(DamageType.Types.Raw))
                             {
-                                _damagePure = _damage[DamageType.Types.Raw].Damage;
+                                _rawDamage = _damage[DamageType.Types.Raw].Damage;
                             }
 
-                            float _damageFin = _damageReD.TotalDamage + _damagePure;
+                            float _damageFin = _physicalDamage.TotalDamage + _rawDamage;
                             _dealerChar.Stats.RestaureMana(new Tag[3], _damageFin);
                             _dealerChar.StatusEffectMngr.AddStatusEffect(SoulMageIDs.ManaTapID);
                             _dealerChar.StatusEffectMngr.AddStatusEffect(SoulMageIDs.ManaLimitID);
@@ -824,10 +820,9 @@ namespace AscendedClass
             [HarmonyPrefix]
             public static void Prefix(CharacterStats __instance, ref float _damage, ref Character ___m_character)
             {
-                Character _character = ___m_character;
-                if (_character.IsLocalPlayer == true)
+                if (___m_character.IsLocalPlayer == true)
                 {
-                    _damage = MagesDamageManager.Instance.manaShieldAbsorb(_damage, _character);
+                    _damage = MagesDamageManager.Instance.manaShieldAbsorb(_damage, ___m_character);
                 }
             }
         }
@@ -889,9 +884,7 @@ namespace AscendedClass
                         // mana than that, stamina is reduced by 15.
                         if (_character.Stats.CurrentMana >= _staminaConsumed * multiplier)
                         {
-                            float num = _staminaConsumed * multiplier;
-                            float num2 = _character.Stats.CurrentMana - num;
-                            _character.Stats.SetMana(num2);
+                            _character.Stats.SetMana(_character.Stats.CurrentMana - _staminaConsumed * multiplier);
                             _staminaConsumed = 0f;
                             return;
                         }
@@ -932,8 +925,7 @@ namespace AscendedClass
                         if (___m_character.Stats.CurrentMana >= 1.5f)
                         {
                             float sprintStaminaCost = ___m_character.Stats.SprintStaminaCost;
-                            float num = ___m_character.Stats.CurrentMana - sprintStaminaCost * Time.deltaTime;
-                            ___m_character.Stats.SetMana(num);
+                            ___m_character.Stats.SetMana(___m_character.Stats.CurrentMana - sprintStaminaCost * Time.deltaTime);
                             return;
                         }
                         else
@@ -968,24 +960,24 @@ namespace AscendedClass
                 {
                     if (__instance.Inventory.SkillKnowledge.IsItemLearned(SoulMageIDs.soulShapeID) && __instance.StatusEffectMngr.HasStatusEffect(SoulMageIDs.soulshapeAuraID))
                     {
-                        var multiplier3 = SoulBalance.shapeDmgMult;
+                        var shapeMult = SoulBalance.shapeDmgMult;
                         if (__instance.Inventory.SkillKnowledge.IsItemLearned(SoulMageIDs.soulTapID))
                         {
-                            multiplier3 *= 2;
+                            shapeMult *= 2;
                         }
 
                         // Mana values are scaled by 1/500. For example, 250 max mana gives 0.5. Above
                         // 1 mana, the hit is cut by the multiplier times the missing mana share. At
                         // 1 mana or less, only max mana reduces the hit.
-                        float _manaDlt = __instance.Stats.MaxMana / 500;
-                        float _manaDlt2 = __instance.Stats.CurrentMana / 500;
+                        float _maxManaShare = __instance.Stats.MaxMana / 500;
+                        float _currentManaShare = __instance.Stats.CurrentMana / 500;
                         if (__instance.Stats.CurrentMana > 1f)
                         {
-                            _damage = _damage - _damage * ((_manaDlt * multiplier3) - (_manaDlt2 * multiplier3));
+                            _damage = _damage - _damage * ((_maxManaShare * shapeMult) - (_currentManaShare * shapeMult));
                         }
                         else
                         {
-                            _damage = _damage - _damage * _manaDlt;
+                            _damage = _damage - _damage * _maxManaShare;
                         }
                     }
                 }
@@ -1003,16 +995,16 @@ namespace AscendedClass
 
                     if (_dealerChar.Inventory.SkillKnowledge.IsItemLearned(SoulMageIDs.soulShapeID) && _dealerChar.StatusEffectMngr.HasStatusEffect(SoulMageIDs.soulshapeAuraID) && _dealerChar.Stats.CurrentMana > 1f)
                     {
-                        var multiplier2 = SoulBalance.shapeDmgMult;
+                        var shapeMult = SoulBalance.shapeDmgMult;
                         if (_dealerChar.Inventory.SkillKnowledge.IsItemLearned(SoulMageIDs.soulTapID))
                         {
-                            multiplier2 *= 2;
+                            shapeMult *= 2;
                         }
 
                         // Soul Shape adds a percentage of the hit equal to current mana times the
                         // multiplier. For example, 20 damage with 50 mana and a multiplier of 0.1
                         // adds 20/100 × 5 = 1, for 21 in total.
-                        float _damageFin = _damage / 100f * (_dealerChar.Stats.CurrentMana * multiplier2);
+                        float _damageFin = _damage / 100f * (_dealerChar.Stats.CurrentMana * shapeMult);
                         _damage = _damage + _damageFin;
                     }
 
@@ -1135,7 +1127,7 @@ namespace AscendedClass
                     return true;
                 }
 
-                var casty = __instance as Skill;
+                var skill = __instance as Skill;
                 int _charSlot;
                 if (_character == MagesDamageManager.Instance.players[0])
                 {
@@ -1155,7 +1147,7 @@ namespace AscendedClass
                 {
                     if (_character.Inventory.SkillKnowledge.IsItemLearned(SoulMageIDs.soulTapID))
                     {
-                        float finalCostReduced = _character.Stats.GetFinalManaConsumption(null, casty.ManaCost);
+                        float finalCostReduced = _character.Stats.GetFinalManaConsumption(null, skill.ManaCost);
                         if (_character.Stats.CurrentMana >= finalCostReduced / 2)
                         {
                             // Soul Tap refunds half the final Soul Shatter cost after 1 s when at
@@ -1178,9 +1170,9 @@ namespace AscendedClass
                     // Tap adds revealSoulManaRestore on top after 1.8 s.
                     if (!_character.InCombat && _character.Inventory.SkillKnowledge.IsItemLearned(SoulMageIDs.collectorID))
                     {
-                        if (_character.Stats.CurrentMana >= casty.ManaCost)
+                        if (_character.Stats.CurrentMana >= skill.ManaCost)
                         {
-                            float amount = _character.Stats.CurrentMana >= casty.ManaCost ? casty.ManaCost : __instance.m_ownerCharacter.Stats.CurrentMana - casty.ManaCost;
+                            float amount = _character.Stats.CurrentMana >= skill.ManaCost ? skill.ManaCost : __instance.m_ownerCharacter.Stats.CurrentMana - skill.ManaCost;
                             MagesDamageManager.Instance.StartCoroutine(MagesDamageManager.refundMana(_character, amount, 1.5f));
                         }
                     }
@@ -1401,16 +1393,15 @@ namespace AscendedClass
             [HarmonyPrefix]
             public static bool Prefix(Character __instance, Weapon _weapon, float _damage, Vector3 _hitDir, Vector3 _hitPoint, float _angle, bool _blocked, Character _target, float _knockback, int _attackID = -999)
             {
-                Character _dodger = __instance;
                 // Stores the time of each character's latest hit, keyed by UID, for the dodge
                 // check.
-                if (MagesDamageManager.Instance.PlayerLastHitTimes.ContainsKey(_dodger.UID))
+                if (MagesDamageManager.Instance.PlayerLastHitTimes.ContainsKey(__instance.UID))
                 {
-                    MagesDamageManager.Instance.PlayerLastHitTimes[_dodger.UID] = Time.time;
+                    MagesDamageManager.Instance.PlayerLastHitTimes[__instance.UID] = Time.time;
                 }
                 else
                 {
-                    MagesDamageManager.Instance.PlayerLastHitTimes.Add(_dodger.UID, Time.time);
+                    MagesDamageManager.Instance.PlayerLastHitTimes.Add(__instance.UID, Time.time);
                 }
                 return true;
             }
@@ -1440,7 +1431,7 @@ namespace AscendedClass
                     return true;
                 }
 
-                float manaCost2;
+                float manaCost;
                 if (!_character.StatusEffectMngr.HasStatusEffect(SpellslingerIDs.clearcastBuffID))
                 {
                     if (_character.StatusEffectMngr.HasStatusEffect(SpellslingerIDs.boltFatigueID))
@@ -1448,61 +1439,61 @@ namespace AscendedClass
                         // Each Bolt Fatigue level doubles the cost. For example, a base of 10 at
                         // level 2 costs 40. Feather Dodge halves the cost, so that becomes 20, and
                         // Acrobatics then raises it by 1.5, to 30. Clearcast makes the blink free.
-                        manaCost2 = SpellslingerBalance.boltRushCost * Mathf.Pow(2f, _character.StatusEffectMngr.GetStatusLevel(SpellslingerIDs.boltFatigueID));
+                        manaCost = SpellslingerBalance.boltRushCost * Mathf.Pow(2f, _character.StatusEffectMngr.GetStatusLevel(SpellslingerIDs.boltFatigueID));
                     }
                     else
                     {
-                        manaCost2 = SpellslingerBalance.boltRushCost;
+                        manaCost = SpellslingerBalance.boltRushCost;
                     }
 
                     if (_character.Inventory.SkillKnowledge.IsItemLearned(VanillaIDs.featherDodgeID))
                     {
-                        manaCost2 /= 2f;
+                        manaCost /= 2f;
                     }
 
                     if (_character.Inventory.SkillKnowledge.IsItemLearned(VanillaIDs.acrobaticsID))
                     {
-                        manaCost2 *= 1.5f;
+                        manaCost *= 1.5f;
                     }
                 }
                 else
                 {
-                    manaCost2 = 0f;
+                    manaCost = 0f;
                 }
 
-                if (_character.Stats.CurrentMana >= manaCost2)
+                if (_character.Stats.CurrentMana >= manaCost)
                 {
                     _character.Animator.speed = 1;
                 }
                 // With a threshold of 0, a dodge is blocked only when the last recorded hit
                 // happened on this same frame's time.
                 float alwaysDodgeThreshold = 0;
-                float timeScaleDamping = 0.6f;
-                float maxTimeScale = 2f;
+                float hurtDuration = 0.6f;
+                float knockdownHurtDuration = 2f;
                 if (MagesDamageManager.Instance.PlayerLastHitTimes.ContainsKey(_character.UID) && Time.time - MagesDamageManager.Instance.PlayerLastHitTimes[_character.UID] <= alwaysDodgeThreshold)
                 {
                     return false;
                 }
 
                 Character.HurtType _hurtType = (Character.HurtType)SideLoader.At.GetField(_character, "m_hurtType");
-                float timeScaleDampingThreshold = timeScaleDamping;
+                float hurtWindow = hurtDuration;
                 // Recent stability hits keep the character hurt for 0.6 s, or 2 s after a
                 // knockdown. Once that window passes, the hurt state is cleared so the blink can
                 // go out.
                 if (_hurtType == Character.HurtType.Knockdown)
                 {
-                    timeScaleDampingThreshold = maxTimeScale;
+                    hurtWindow = knockdownHurtDuration;
                 }
 
                 float timeOfLastStabilityHit = (float)SideLoader.At.GetField(_character, "m_timeOfLastStabilityHit");
-                if (Time.time - timeOfLastStabilityHit > timeScaleDampingThreshold)
+                if (Time.time - timeOfLastStabilityHit > hurtWindow)
                 {
                     _hurtType = Character.HurtType.NONE;
                     SideLoader.At.SetField(_character, "m_hurtType", _hurtType);
                 }
                 if (!_character.Dodging && _hurtType == Character.HurtType.NONE)
                 {
-                    MagesDamageManager.Instance.SendDodge(_character, manaCost2, _direction);
+                    MagesDamageManager.Instance.SendDodge(_character, manaCost, _direction);
                 }
 
                 // Always scheduled, even when no blink was sent, so the dodging flag is cleared

@@ -1284,7 +1284,7 @@ namespace AscendedClass
         public class CharacterInventory_GetMostRelevantContainer
         {
             [HarmonyPrefix]
-            public static void Postfix(CharacterInventory __instance, Item _item, ref Character ___m_character)
+            public static void Prefix(CharacterInventory __instance, Item _item, ref Character ___m_character)
             {
                 if (_item.ItemID != SoulMageIDs.soulgemID)
                 {
@@ -1326,7 +1326,7 @@ namespace AscendedClass
         public class CharacterInventory_DropItem
         {
             [HarmonyPrefix]
-            public static void Postfix(CharacterInventory __instance, Item _item, Transform _newParent, bool _playAnim, ref Character ___m_character)
+            public static void Prefix(CharacterInventory __instance, Item _item, Transform _newParent, bool _playAnim, ref Character ___m_character)
             {
                 if (_item.ItemID == SoulMageIDs.soulgemID || _item.MoveStackAsOne)
                 {

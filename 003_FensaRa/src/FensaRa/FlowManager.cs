@@ -58,7 +58,7 @@ namespace FensaRa
         public class CharacterInventory_EquipItem
         {
             [HarmonyPrefix]
-            public static void Postfix(CharacterInventory __instance, Equipment _itemToEquip, bool _playAnim, ref Character ___m_character)
+            public static void Prefix(CharacterInventory __instance, Equipment _itemToEquip, bool _playAnim, ref Character ___m_character)
             {
                 Character character = ___m_character;
 
@@ -71,7 +71,7 @@ namespace FensaRa
         public class CharacterInventory_UnequipItem
         {
             [HarmonyPrefix]
-            public static void Postfix(CharacterInventory __instance, Equipment _itemToUnequip, bool _playAnim, ref Character ___m_character)
+            public static void Prefix(CharacterInventory __instance, Equipment _itemToUnequip, bool _playAnim, ref Character ___m_character)
             {
                 Character character = ___m_character;
 

@@ -323,7 +323,7 @@ namespace FensaRa
         public class Character_VitalityHit
         {
             [HarmonyPrefix]
-            public static void Postfix(Character __instance, Character _dealerChar, ref float _damage, Vector3 _hitVector)
+            public static void Prefix(Character __instance, Character _dealerChar, ref float _damage, Vector3 _hitVector)
             {
                 if (_dealerChar == null) { return; }
 

@@ -431,10 +431,9 @@ namespace Lorewalker
         [HarmonyLib.HarmonyPatch(typeof(Item), "Use", new Type[] { typeof(Character) })]
         public class Item_Usage
         {
-            // Named Postfix but registered as a prefix by the attribute, so it runs before
-            // Item.Use.
+            // Runs before Item.Use.
             [HarmonyLib.HarmonyPrefix]
-            public static void Postfix(Item __instance, Character _character)
+            public static void Prefix(Item __instance, Character _character)
             {
                 if (!_character.IsLocalPlayer) { return; }
 

@@ -75,11 +75,10 @@ namespace PastSelf
         public class CharacterInventory_TryUnlockSkill
         {
             /// <summary>
-            /// Marked as a prefix despite the method name, so it runs before the unlock, and only
-            /// in CierzoTutorial.
+            /// Runs before the unlock, and only in CierzoTutorial.
             /// </summary>
             [HarmonyPrefix]
-            public static void Postfix(CharacterInventory __instance, Skill _skill)
+            public static void Prefix(CharacterInventory __instance, Skill _skill)
             {
                 if(SceneManagerHelper.ActiveSceneName != "CierzoTutorial"){
                     return;

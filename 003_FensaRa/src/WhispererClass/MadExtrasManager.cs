@@ -229,7 +229,7 @@ namespace WhispererClass
         public class CharacterInventory_EquipItem
         {
             [HarmonyPrefix]
-            public static void Postfix(CharacterInventory __instance, Equipment _itemToEquip, bool _playAnim, ref Character ___m_character)
+            public static void Prefix(CharacterInventory __instance, Equipment _itemToEquip, bool _playAnim, ref Character ___m_character)
             {
                 Character player = ___m_character;
                 // Skull upkeep is done only for the local player. Remote characters are handled on
@@ -245,7 +245,7 @@ namespace WhispererClass
         public class CharacterInventory_UnequipItem
         {
             [HarmonyPrefix]
-            public static void Postfix(CharacterInventory __instance, Equipment _itemToUnequip, bool _playAnim, ref Character ___m_character)
+            public static void Prefix(CharacterInventory __instance, Equipment _itemToUnequip, bool _playAnim, ref Character ___m_character)
             {
                 Character player = ___m_character;
                 if (player == null || !player.IsLocalPlayer)
@@ -277,7 +277,7 @@ namespace WhispererClass
         public class CharacterKnowledge_AddItem
         {
             [HarmonyPrefix]
-            public static void Postfix(CharacterKnowledge __instance, Item _item)
+            public static void Prefix(CharacterKnowledge __instance, Item _item)
             {
                 // Only learning the whisper passive triggers the scene effect. Other learned items
                 // pass through.

@@ -373,7 +373,7 @@ namespace WhispererClass
 			// Runs before the game picks a container for an item, so picking up the skull item
 			// starts the quest while the stack is still below 1.
 			[HarmonyPrefix]
-			public static void Postfix(CharacterInventory __instance, Item _item, ref Character ___m_character)
+			public static void Prefix(CharacterInventory __instance, Item _item, ref Character ___m_character)
 			{
 				Character ch = ___m_character;
 				if (ch == null)

@@ -50,9 +50,9 @@ namespace AscendedClass
             {
                 Debug.LogError("LOCALE NULL--------- Dodger");
             }
-            // Player slots can only be resolved once gameplay has resumed after loading, so Fixer
-            // is hooked here.
-            SL.OnGameplayResumedAfterLoading += this.Fixer;
+            // Player slots can only be resolved once gameplay has resumed after loading, so
+            // OnGameplayResumed is hooked here.
+            SL.OnGameplayResumedAfterLoading += this.OnGameplayResumed;
         }
 
         private void Start()
@@ -81,7 +81,7 @@ namespace AscendedClass
         /// per-character routines. Slot 0 is the first local character. Slot 1 is any other local,
         /// non-AI character, and it is only filled when split screen is active.
         /// </summary>
-        private void Fixer()
+        private void OnGameplayResumed()
         {
             players[0] = CharacterManager.Instance.GetFirstLocalCharacter();
             if (SplitScreenManager.Instance.IsSplitActive == true)

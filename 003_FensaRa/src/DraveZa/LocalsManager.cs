@@ -23,11 +23,11 @@ namespace DraveZa
 
             this.players = new Character[2];
 
-            SL.OnGameplayResumedAfterLoading += this.Fixer;
+            SL.OnGameplayResumedAfterLoading += this.OnGameplayResumed;
         }
 
         // Fill the player list
-        private void Fixer()
+        private void OnGameplayResumed()
         {
 
             players[0] = CharacterManager.Instance.GetFirstLocalCharacter();

@@ -24,14 +24,14 @@ namespace PastSelf
             // IDs of skills learned in the tutorial; TryUnlockSkill removes all of them except the
             // one being unlocked.
             this.pastSkills= new int[] { -2071, -2072, -2073, -2074, -2075, -2076, -2077, -2078};
-            SideLoader.SL.OnGameplayResumedAfterLoading += Fixer;
+            SideLoader.SL.OnGameplayResumedAfterLoading += OnGameplayResumed;
         }
 
         /// <summary>
         /// After each load it refills the player list; in Cierzo it swaps skill -2076 for 300
         /// silver.
         /// </summary>
-        private void Fixer()
+        private void OnGameplayResumed()
         {
             players[0] = CharacterManager.Instance.GetFirstLocalCharacter();
             if (players[0])

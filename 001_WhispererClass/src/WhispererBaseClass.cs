@@ -21,7 +21,6 @@ namespace WhispererClass
             // can read it; a second instance overwrites it.
             Instance = this;
             Debug.Log("Whisperer Class=> killing old versions");
-            var gameObject = base.gameObject;
         }
 
         private void SL_OnPacksLoaded() { }

@@ -20,7 +20,6 @@ namespace AscendedClass
             // Instance stays null until Unity calls Awake, so other code must not read it earlier.
             Instance = this;
             Debug.Log("Ascended Classkilling old versions");
-            GameObject gameObject = base.gameObject;
         }
     }
 }

@@ -1022,15 +1022,15 @@ namespace AscendedClass
                         {
                             __instance.StatusEffectMngr.AddStatusEffect(SpellslingerIDs.boundNormalID);
                         }
-                        else if (MagesDamageManager.Instance.bulletType[_charSlot] == 250)
+                        else if (MagesDamageManager.Instance.bulletType[_charSlot] == VanillaIDs.frostBulletID)
                         {
                             __instance.StatusEffectMngr.AddStatusEffect(SpellslingerIDs.boundFrostID);
                         }
-                        else if (MagesDamageManager.Instance.bulletType[_charSlot] == 251)
+                        else if (MagesDamageManager.Instance.bulletType[_charSlot] == VanillaIDs.bloodBulletID)
                         {
                             __instance.StatusEffectMngr.AddStatusEffect(SpellslingerIDs.boundBloodID);
                         }
-                        else if (MagesDamageManager.Instance.bulletType[_charSlot] == 252)
+                        else if (MagesDamageManager.Instance.bulletType[_charSlot] == VanillaIDs.shatterBulletID)
                         {
                             __instance.StatusEffectMngr.AddStatusEffect(SpellslingerIDs.boundShatterID);
                         }

@@ -24,25 +24,22 @@ namespace AscendedClass
         //soulmagerelated
         public string confluxCenter = "Chersonese_Dungeon4_CommonPath";
         /// <summary>
-        /// This must stay equal to trainerPos in SoulTrainerManager, since the summon check
-        /// measures distance from this point.
+        /// The soul mage spawns here, and the summon check measures distance from this point.
         /// </summary>
         public Vector3 soulTCoords = new Vector3(-436.5f, -8.6f, -95.8f);
         private Character soulTrainer;
         //also no longer under a sceneview cause I don't really feel like making it so since I'm pretty sure it's always global
-        private IEnumerator SoulTrainerManager(bool active)
+        private IEnumerator SpawnSoulTrainer(bool active)
         {
 
-            Vector3 trainerPos = new Vector3(-436.5f, -8.6f, -95.8f );
             Vector3 trainerRot = new Vector3(0f, 62.6f, 0f);
-            string trainerID = DraveZa.TrainerIDs.soulMage;
             //give it a moment to actually load
             yield return new WaitForSeconds(2f);
 
             // One summoned trainer at a time; another can come once it is gone with its scene.
             if (!soulTrainer)
             {
-                soulTrainer = SideLoader.SL.GetSLPack(DraveZa.SLPackIDs.ascendSLPack).CharacterTemplates[trainerID].Spawn(trainerPos, trainerRot, (string)UID.Generate(), null);
+                soulTrainer = SideLoader.SL.GetSLPack(DraveZa.SLPackIDs.ascendSLPack).CharacterTemplates[DraveZa.TrainerIDs.soulMage].Spawn(soulTCoords, trainerRot, UID.Generate(), null);
             }
             yield break;
         }
@@ -63,7 +60,7 @@ namespace AscendedClass
                     // units of the trainer point.
                     if (_character.Stats.MaxMana >= 1f && SceneManagerHelper.ActiveSceneName == Instance.confluxCenter && Vector3.Distance(Instance.soulTCoords, _character.transform.position) <= 50f)
                     {
-                        Instance.StartCoroutine(Instance.SoulTrainerManager(true));
+                        Instance.StartCoroutine(Instance.SpawnSoulTrainer(true));
                     }
                 }
             }

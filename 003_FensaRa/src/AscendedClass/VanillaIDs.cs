@@ -116,7 +116,7 @@ namespace AscendedClass
     internal static class SpellslingerBalance
     {
         public static int luckyStrikeCritChance = 10; //%
-        public static int luckyStrikeAIc = 10; //ai can't handle my ritual
+        public static int luckyStrikeCritChanceAI = 10; //ai can't handle my ritual
         public static int streakBonusChance = 10; //%
         public static int critAdjustmentBonus = 50; //flat crit chance bonus
         public static int baseCritChance = 10; //flat 10% like mage twin blades for the player

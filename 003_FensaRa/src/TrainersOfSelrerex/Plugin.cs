@@ -104,13 +104,13 @@ namespace TrainersOfSelrerex
         /// </summary>
         internal void setCustomAttributes()
         {
-            CustomAttributeHelper.StatusAvoidanceStore(TimeWalkerIDs.timeline3Survival, (float)LoreWalkerBalance.survTAvoidChance);
+            CustomAttributeHelper.StatusAvoidanceStore(TimeWalkerIDs.timeline3Survival, LoreWalkerBalance.survTAvoidChance);
             // luc upgrade
-            CustomAttributeHelper.PassiveCritRateStore(SpellslingerIDs.luckyStrikeID, (float)SpellslingerBalance.luckyStrikeCritChance);
-            CustomAttributeHelper.StatusCritRateStore(SpellslingerIDs.streakBuffID, (float)SpellslingerBalance.streakBonusChance);
+            CustomAttributeHelper.PassiveCritRateStore(SpellslingerIDs.luckyStrikeID, SpellslingerBalance.luckyStrikeCritChance);
+            CustomAttributeHelper.StatusCritRateStore(SpellslingerIDs.streakBuffID, SpellslingerBalance.streakBonusChance);
             CustomAttributeHelper.StatusCritCancelerStore(SpellslingerIDs.gunReloaderID, 0f);
-            CustomAttributeHelper.PassiveSelfCritStore(SpellslingerIDs.luckyStrikeID, (float)SpellslingerBalance.luckyStrikeAIc);
-            CustomAttributeHelper.PassiveCritScalingStore(SpellslingerIDs.critAdjustID, (float)SpellslingerBalance.critAdjustmentBonus);
+            CustomAttributeHelper.PassiveSelfCritStore(SpellslingerIDs.luckyStrikeID, SpellslingerBalance.luckyStrikeCritChanceAI);
+            CustomAttributeHelper.PassiveCritScalingStore(SpellslingerIDs.critAdjustID, SpellslingerBalance.critAdjustmentBonus);
         }
     }
 }

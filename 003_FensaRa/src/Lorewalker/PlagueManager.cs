@@ -148,15 +148,13 @@ namespace Lorewalker
         {
             if (_plagueDmg.m_parentStatusEffect.IdentifierName == TimeWalkerIDs.TimePlagueAcooldown)
             {
-                float cdRestoreAmt = LoreWalkerBalance.plagueCDrestore;
-
                 foreach (Skill skill in _plagueDmg.SourceCharacter.Inventory.SkillKnowledge.m_learnedItems)
                 {
                     if (!skill.IsPassive && skill.InCooldown())
                     {
                         // At 0.5 per tick, a timeline doubles this to 1 second; the clamp below
                         // keeps the cooldown from going negative.
-                        skill.m_remainingCooldownTime -= cdRestoreAmt * timelineMult;
+                        skill.m_remainingCooldownTime -= LoreWalkerBalance.plagueCDrestore * timelineMult;
                         if (skill.m_remainingCooldownTime <= 0f)
                         {
                             skill.m_remainingCooldownTime = 0f;
@@ -166,9 +164,8 @@ namespace Lorewalker
             }
             else if (_plagueDmg.m_parentStatusEffect.IdentifierName == TimeWalkerIDs.TimePlagueBweakness)
             {
-                int length = timelineMult;
                 // One weakness stack per tick, or two in a timeline.
-                for (int j = 0; j < length; j++)
+                for (int j = 0; j < timelineMult; j++)
                 {
                     _plagueDmg.OwnerCharacter.StatusEffectMngr.AddStatusEffect(TimeWalkerIDs.weaknessEffect);
                 }

@@ -27,8 +27,8 @@ namespace Lorewalker
             float returnStam,
             float returnMana,
             float returnStability,
-            Dictionary<Skill, float> CDskills,
-            Dictionary<StatusEffect, float> CDeffects,
+            Dictionary<Skill, float> priorCooldowns,
+            Dictionary<StatusEffect, float> priorLifespans,
             Skill alterSkill,
             float returnHPburn,
             float returnStamBurn,
@@ -98,7 +98,7 @@ namespace Lorewalker
             _character.Stats.CurrentMana = returnMana;
             _character.Stability = returnStability;
             //no, im not gonna even bother with using Effect_ReduceCooldown
-            foreach (var skillInfo in CDskills)
+            foreach (var skillInfo in priorCooldowns)
             {
                 // Restores each recorded cooldown directly. A skill that had 0 left goes back to
                 // ready even if it was used during the window.
@@ -106,30 +106,28 @@ namespace Lorewalker
             }
 
             //statuses
-            List<StatusEffect> currentStatuses = new List<StatusEffect>();
             // A copy is iterated because statuses are added and removed inside the loop, which
             // would change the live collection.
-            currentStatuses = _character.StatusEffectMngr.Statuses.ToList();
+            List<StatusEffect> currentStatuses = _character.StatusEffectMngr.Statuses.ToList();
             foreach (StatusEffect status in currentStatuses)
             {
                 // Only statuses that existed at cast time and are still present are adjusted.
                 // Those that expired are not in the current list, so they are never re-added here.
-                if (CDeffects.Keys.Contains(status)){
-                    float oldValue = 0f;
-                    CDeffects.TryGetValue(status, out oldValue);
+                if (priorLifespans.Keys.Contains(status)){
+                    priorLifespans.TryGetValue(status, out float oldValue);
                     // This branch adds a fresh copy only when the identifier is missing despite
                     // the object being listed. The wait lets the new effect initialise before its
                     // remaining time is read.
                     if (!_character.StatusEffectMngr.HasStatusEffect(status.IdentifierName))
                     {
                         _character.StatusEffectMngr.AddStatusEffect(status.IdentifierName);
-                        StatusEffect nuEffect = _character.StatusEffectMngr.GetStatusEffectOfName(status.IdentifierName);
+                        StatusEffect newEffect = _character.StatusEffectMngr.GetStatusEffectOfName(status.IdentifierName);
                         yield return new WaitForSeconds(0.1f); //this shit be lagging
                         // Ageing by the difference cuts the lifespan back to the recorded value,
                         // e.g. new 30s minus old 12s ages it by 18s. The int cast truncates
                         // fractions.
-                        int decreaseVal = (int)(nuEffect.m_remainingTime - oldValue);
-                        nuEffect.IncreaseAge(decreaseVal);
+                        int decreaseVal = (int)(newEffect.m_remainingTime - oldValue);
+                        newEffect.IncreaseAge(decreaseVal);
                     }
                     else
                     {
@@ -203,16 +201,16 @@ namespace Lorewalker
                 {
                     player.Stats.CurrentMana -= LoreWalkerBalance.fastForwardCost;
                 }
-                foreach (Skill sillyMove in player.Inventory.SkillKnowledge.m_learnedItems)
+                foreach (Skill skill in player.Inventory.SkillKnowledge.m_learnedItems)
                 {
                     // Fast Forward itself and passives are skipped so it cannot shorten its own
                     // cooldown. Cooldowns drop by the cost value each tick and are clamped at 0.
-                    if (!sillyMove.IsPassive && sillyMove.InCooldown() && sillyMove.ItemID != TimeWalkerIDs.fastForwardID)
+                    if (!skill.IsPassive && skill.InCooldown() && skill.ItemID != TimeWalkerIDs.fastForwardID)
                     {
-                        sillyMove.m_remainingCooldownTime -= LoreWalkerBalance.fastForwardCost;
-                        if (sillyMove.m_remainingCooldownTime <= 0f)
+                        skill.m_remainingCooldownTime -= LoreWalkerBalance.fastForwardCost;
+                        if (skill.m_remainingCooldownTime <= 0f)
                         {
-                            sillyMove.m_remainingCooldownTime = 0f;
+                            skill.m_remainingCooldownTime = 0f;
                         }
                     }
                 }
@@ -275,34 +273,34 @@ namespace Lorewalker
                         float returnMana = _character.Stats.CurrentMana;
                         float returnStability = _character.Stability;
                         //skill cooldowns <- unnecessary but i kinda wanna see it work
-                        Dictionary<Skill, float> priorSkills = new Dictionary<Skill, float>();
-                        foreach (Skill thing in _character.Inventory.SkillKnowledge.m_learnedItems)
+                        Dictionary<Skill, float> priorCooldowns = new Dictionary<Skill, float>();
+                        foreach (Skill skill in _character.Inventory.SkillKnowledge.m_learnedItems)
                         {
                             // Only active skills with cooldowns of at least 2s are recorded; Alter
                             // Time is kept apart so the timer can control its cooldown.
-                            if (thing.ItemID != TimeWalkerIDs.alterTimeID && !thing.IsPassive && thing.Cooldown >= 2f)
+                            if (skill.ItemID != TimeWalkerIDs.alterTimeID && !skill.IsPassive && skill.Cooldown >= 2f)
                             {
-                                priorSkills.Add(thing, thing.m_remainingCooldownTime);
+                                priorCooldowns.Add(skill, skill.m_remainingCooldownTime);
                             }
-                            else if (thing.ItemID == TimeWalkerIDs.alterTimeID)
+                            else if (skill.ItemID == TimeWalkerIDs.alterTimeID)
                             {
-                                alterSkill = thing;
+                                alterSkill = skill;
                             }
                         }
-                        Dictionary<StatusEffect, float> priorCharges = new Dictionary<StatusEffect, float>();
-                        foreach (StatusEffect stat in _character.StatusEffectMngr.Statuses)
+                        Dictionary<StatusEffect, float> priorLifespans = new Dictionary<StatusEffect, float>();
+                        foreach (StatusEffect status in _character.StatusEffectMngr.Statuses)
                         {
                             // Only visible, timed, non-permanent statuses are recorded. The same
                             // filter decides removal on rewind, so both places must stay in step.
-                            if (stat.StartLifespan >= 1f && !stat.IsHidden && stat.DisplayInHud && !stat.Permanent)
+                            if (status.StartLifespan >= 1f && !status.IsHidden && status.DisplayInHud && !status.Permanent)
                             {
-                                priorCharges.Add(stat, stat.RemainingLifespan);
+                                priorLifespans.Add(status, status.RemainingLifespan);
                             }
                         }
                         // The tracker must be added before the coroutine starts, because its wait
                         // loop ends as soon as the status is absent.
                         _character.StatusEffectMngr.AddStatusEffect(TimeWalkerIDs.alterTimeTracker);
-                        Plugin.Instance.StartCoroutine(AlterTimeTimer(_character, returnPosition, returnRotation, returnHP, returnStam, returnMana, returnStability, priorSkills, priorCharges, alterSkill, returnHPburn, returnStamBurn, returnManaBurn));
+                        Plugin.Instance.StartCoroutine(AlterTimeTimer(_character, returnPosition, returnRotation, returnHP, returnStam, returnMana, returnStability, priorCooldowns, priorLifespans, alterSkill, returnHPburn, returnStamBurn, returnManaBurn));
                     }
                     else
                     {

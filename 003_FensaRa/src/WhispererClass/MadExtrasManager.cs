@@ -192,29 +192,30 @@ namespace WhispererClass
             {
                 return;
             }
-            bool equip = player.Inventory.OwnsOrHasEquipped(whispSkull);
+            bool ownsOrEquipsSkull = player.Inventory.OwnsOrHasEquipped(whispSkull);
             List<Item> ownedSkulls = player.Inventory.GetOwnedItems(whispSkull);
-            // Counts only items in the inventory. Equipped state is tracked apart in equip.
-            int x = ownedSkulls.Count;
+            // Counts only items in the inventory. Equipped state is tracked apart in
+            // ownsOrEquipsSkull.
+            int skullCount = ownedSkulls.Count;
 
-            if (x > 1 | equip)
+            if (skullCount > 1 | ownsOrEquipsSkull)
             {
                 // Removes one per extra copy until one remains. With 3 owned, two are removed and
-                // x ends at 1. With x equal to 1 the loop removes nothing.
-                foreach (Item skulls in ownedSkulls)
+                // skullCount ends at 1. With skullCount equal to 1 the loop removes nothing.
+                foreach (Item skull in ownedSkulls)
                 {
 
-                    if (x > 1)
+                    if (skullCount > 1)
                     {
-                        skulls.RemoveQuantity(1);
-                        x--;
+                        skull.RemoveQuantity(1);
+                        skullCount--;
                     }
                 }
             }
-            else if (x == 0)
+            else if (skullCount == 0)
             {
                 // The skull is restored only when none is owned and none is equipped.
-                if (!equip)
+                if (!ownsOrEquipsSkull)
                 {
                     // Sets blockNotifs for one second around the reward so the restore does not
                     // read as a normal pickup.
@@ -392,14 +393,14 @@ namespace WhispererClass
                     // description is kept and not set to silent.
                     if (upgradeChecker)
                     {
-                        float deaths = Vector3.Distance(hallowNearbyJade, owner.transform.position);
+                        float jadeDistance = Vector3.Distance(hallowNearbyJade, owner.transform.position);
 
                         if (Vector3.Distance(hallowNearbyGiant, owner.transform.position) < notifyRange && !foodChecker)
                         {
                             UpdateDesc(owner, item, skullNearbyTalk);
                         }
 
-                        else if (deaths < notifyRange && !ghostChecker)
+                        else if (jadeDistance < notifyRange && !ghostChecker)
                         {
                             UpdateDesc(owner, item, skullNearbyTalk);
                         }
@@ -497,8 +498,7 @@ namespace WhispererClass
                 {
                     float hollowSmallRange = Vector3.Distance(hollowSmallPos, owner.transform.position);
 
-                    // Uses a fixed 50 units, the same value as smallNotifyRange.
-                    if (upgradeChecker && hollowSmallRange < 50 && !foodChecker)
+                    if (upgradeChecker && hollowSmallRange < smallNotifyRange && !foodChecker)
                     {
                         UpdateDesc(owner, item, skullInsTalk);
                     }
@@ -516,7 +516,7 @@ namespace WhispererClass
                 {
                     float antiqueSmallRange = Vector3.Distance(antiqueSmallPos, owner.transform.position);
 
-                    if (upgradeChecker && antiqueSmallRange < 50 && !shareChecker)
+                    if (upgradeChecker && antiqueSmallRange < smallNotifyRange && !shareChecker)
                     {
                         UpdateDesc(owner, item, skullHarmTalk);
                     }
@@ -535,7 +535,7 @@ namespace WhispererClass
 
                     // The secret hint depends on the upgrader and distance only. No completion
                     // flag silences it.
-                    if (upgradeChecker && cherzSmallRange < 50)
+                    if (upgradeChecker && cherzSmallRange < smallNotifyRange)
                     {
                         UpdateDesc(owner, item, skullSecret1Talk);
                     }
@@ -598,20 +598,20 @@ namespace WhispererClass
             // before they are read.
             yield return new WaitForSeconds(1);
             bool spawned = false;
-            foreach (PlayerSystem test in Global.Lobby.PlayersInLobby)
+            foreach (PlayerSystem lobbyPlayer in Global.Lobby.PlayersInLobby)
             {
                 // skull
-                bool ownSkull = test.ControlledCharacter.Inventory.OwnsOrHasEquipped(whispSkull);
-                bool upgradeChecker = test.ControlledCharacter.Inventory.SkillKnowledge.IsItemLearned(upgraderID);
+                bool ownSkull = lobbyPlayer.ControlledCharacter.Inventory.OwnsOrHasEquipped(whispSkull);
+                bool upgradeChecker = lobbyPlayer.ControlledCharacter.Inventory.SkillKnowledge.IsItemLearned(upgraderID);
                 string scene = SceneManagerHelper.ActiveSceneName;
 
                 // Only the local player's state picks trainers. spawned keeps later lobby entries
                 // from spawning again.
-                if (test.IsLocalPlayer && !spawned)
+                if (lobbyPlayer.IsLocalPlayer && !spawned)
                 {
                     // The mystery trainer appears only to a player who has not learned the passive
                     // yet. Learning it from that trainer closes this branch.
-                    if (scene == "ChersoneseDungeonsSmall" && !(test.ControlledCharacter.Inventory.SkillKnowledge.IsItemLearned(whispPassive)))
+                    if (scene == "ChersoneseDungeonsSmall" && !(lobbyPlayer.ControlledCharacter.Inventory.SkillKnowledge.IsItemLearned(whispPassive)))
 
                     {
                         Vector3 trainerPos = new Vector3(6.7f, -3f, 29.8f);
@@ -631,7 +631,7 @@ namespace WhispererClass
                         SpawnTrainer(trainer, trainerPos, trainerRot);
 
                         spawned = true;
-                        SkullNotifyFX(test.ControlledCharacter);
+                        SkullNotifyFX(lobbyPlayer.ControlledCharacter);
 
                     }
 
@@ -643,7 +643,7 @@ namespace WhispererClass
                         SpawnTrainer(trainer, trainerPos, trainerRot);
 
                         spawned = true;
-                        SkullNotifyFX(test.ControlledCharacter);
+                        SkullNotifyFX(lobbyPlayer.ControlledCharacter);
                     }
 
                     else if (scene == "Abrassar_Dungeon6" & upgradeChecker)
@@ -654,7 +654,7 @@ namespace WhispererClass
                         SpawnTrainer(trainer, trainerPos, trainerRot);
 
                         spawned = true;
-                        SkullNotifyFX(test.ControlledCharacter);
+                        SkullNotifyFX(lobbyPlayer.ControlledCharacter);
                     }
                     else if (scene == "Hallowed_Dungeon1" & upgradeChecker)
                     {
@@ -664,7 +664,7 @@ namespace WhispererClass
                         SpawnTrainer(trainer, trainerPos, trainerRot);
 
                         spawned = true;
-                        SkullNotifyFX(test.ControlledCharacter);
+                        SkullNotifyFX(lobbyPlayer.ControlledCharacter);
                     }
                     else if (scene == "HallowedDungeonsSmall" & upgradeChecker)
                     {
@@ -676,9 +676,9 @@ namespace WhispererClass
                         spawned = true;
                         // The trainer always spawns, but the alert fires only within
                         // smallNotifyRange of the scene marker.
-                        if (Vector3.Distance(hollowSmallPos, test.transform.position) < smallNotifyRange)
+                        if (Vector3.Distance(hollowSmallPos, lobbyPlayer.transform.position) < smallNotifyRange)
                         {
-                            SkullNotifyFX(test.ControlledCharacter);
+                            SkullNotifyFX(lobbyPlayer.ControlledCharacter);
                         }
                     }
                     else if (scene == "AntiqueFieldDungeonsSmall" & upgradeChecker)
@@ -689,9 +689,9 @@ namespace WhispererClass
                         SpawnTrainer(trainer, trainerPos, trainerRot);
 
                         spawned = true;
-                        if (Vector3.Distance(antiqueSmallPos, test.transform.position) < smallNotifyRange)
+                        if (Vector3.Distance(antiqueSmallPos, lobbyPlayer.transform.position) < smallNotifyRange)
                         {
-                            SkullNotifyFX(test.ControlledCharacter);
+                            SkullNotifyFX(lobbyPlayer.ControlledCharacter);
                         }
                     }
 
@@ -703,9 +703,9 @@ namespace WhispererClass
                         SpawnTrainer(trainer, trainerPos, trainerRot);
 
                         spawned = true;
-                        if (Vector3.Distance(cherzSmallPos, test.transform.position) < smallNotifyRange)
+                        if (Vector3.Distance(cherzSmallPos, lobbyPlayer.transform.position) < smallNotifyRange)
                         {
-                            SkullNotifyFX(test.ControlledCharacter);
+                            SkullNotifyFX(lobbyPlayer.ControlledCharacter);
                         }
                     }
                 }
@@ -718,7 +718,7 @@ namespace WhispererClass
             // Looks up the template by trainer ID in the SideLoader pack. A fresh UID per spawn
             // keeps the instances apart.
             SL_Character trainerTemplate = SL.GetSLPack(DraveZa.SLPackIDs.madSLPack).CharacterTemplates[trainerID];
-            Character sideloadedTrainer = trainerTemplate.Spawn(trainerPos, trainerRot, UID.Generate());
+            trainerTemplate.Spawn(trainerPos, trainerRot, UID.Generate());
             // Keeps the mystery trainer's template.
             if (trainerID == DraveZa.TrainerIDs.whisperMystery)
             {

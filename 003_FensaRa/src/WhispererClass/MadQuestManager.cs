@@ -37,7 +37,7 @@ namespace WhispererClass
         /// Set by the patches just before UpdateQuestProgress and reset to 0 once its stage fires:
         /// 1 trainer talk, 2 upgrader learned, 3 all upgrades learned.
         /// </summary>
-        private int questTriger = 0;
+        private int questTrigger = 0;
 
         private const int QuestID = -2061;
         private const string QuestName = "Mad Calling";
@@ -136,9 +136,9 @@ namespace WhispererClass
             // visit get applied.
             if (host.Inventory.QuestKnowledge.IsItemLearned(QuestID))
             {
-                var questHost = host.Inventory.QuestKnowledge.GetItemFromItemID(QuestID) as Quest;
+                var quest = host.Inventory.QuestKnowledge.GetItemFromItemID(QuestID) as Quest;
 
-				UpdateQuestProgress(questHost);
+				UpdateQuestProgress(quest);
 			}
         }
 
@@ -161,12 +161,12 @@ namespace WhispererClass
 				}
 			};
 
-			var asigs = new List<SL_QuestLogEntrySignature>();
+			var logSignatures = new List<SL_QuestLogEntrySignature>();
 			foreach (var kvp in this.QuestLogSignatures)
 			{
-				asigs.Add(new SL_QuestLogEntrySignature { UID = kvp.Key, Text = kvp.Value, Type = QuestLogEntrySignatureType.NoTimeStamp });
+				logSignatures.Add(new SL_QuestLogEntrySignature { UID = kvp.Key, Text = kvp.Value, Type = QuestLogEntrySignatureType.NoTimeStamp });
 			}
-			(QuestTemplate.ItemExtensions[0] as SL_QuestProgress).LogSignatures = asigs.ToArray();
+			(QuestTemplate.ItemExtensions[0] as SL_QuestProgress).LogSignatures = logSignatures.ToArray();
 
 			QuestTemplate.ApplyTemplate();
 
@@ -224,7 +224,6 @@ namespace WhispererClass
                 return;
             }
 
-            var character = CharacterManager.Instance.GetWorldHostCharacter();
             // The stack is read once, so only one staged branch below can fire per call, apart
             // from the first-stage block.
             int currentStack = QuestEventManager.Instance.GetEventCurrentStack(QE_WhispererStart.EventUID);
@@ -246,15 +245,15 @@ namespace WhispererClass
 				ShowUIMessage("“The Mad Ones are here. Open your mind to the masters. Surrender to their will.”");
 			}
 			else
-			if (questTriger == 1 && currentStack < 3)
+			if (questTrigger == 1 && currentStack < 3)
 			{
-				questTriger = 0;
+				questTrigger = 0;
 				QuestEventManager.Instance.AddEvent(QE_WhispererStart, 1);
 				quest_progress.UpdateLogEntry(quest_progress.GetLogSignature(LogSignature_C), false);
 				ShowUIMessage("“Surrender to madness... Let Iggy The Mad teach you everything about the whispers...”");
-			} else if (questTriger == 2 && currentStack < 4)
+			} else if (questTrigger == 2 && currentStack < 4)
 			{
-				questTriger = 0;
+				questTrigger = 0;
 				// Adds 5 at once, one stack per riddle log, taking the stack from 3 to 8.
 				QuestEventManager.Instance.AddEvent(QE_WhispererStart, 5);
 				quest_progress.UpdateLogEntry(quest_progress.GetLogSignature(LogSignature_D1), false);
@@ -265,9 +264,9 @@ namespace WhispererClass
 				ShowUIMessage("“Your mind is overwhelmed with whispering riddles...”");
 			}
 			else
-			if (questTriger == 3 && currentStack < 9)
+			if (questTrigger == 3 && currentStack < 9)
 			{
-				questTriger = 0;
+				questTrigger = 0;
 				QuestEventManager.Instance.AddEvent(QE_WhispererStart, 1);
 				quest_progress.UpdateLogEntry(quest_progress.GetLogSignature(LogSignature_E), true);
 
@@ -275,7 +274,6 @@ namespace WhispererClass
 				ShowUIMessage("“Your duties are over, mortal... for now...”");
 			}
 
-            quest_progress = quest.m_questProgress;
             // Uses the stack read before this call's increments; the logs added above are already
             // present.
             this.ReloadLogs(currentStack, quest_progress);
@@ -287,16 +285,16 @@ namespace WhispererClass
         /// </summary>
         public void ReloadLogs(int stack, QuestProgress progress)
         {
-            int s = 0;
+            int restored = 0;
             foreach (KeyValuePair<string, string> kvp in this.QuestLogSignatures)
             {
-                if(s < stack)
+                if(restored < stack)
                 {
                     if (kvp.Key != null)
                     {
                         Debug.Log("log: " + kvp.Key);
                         progress.UpdateLogEntry(progress.GetLogSignature(kvp.Key), false);
-                        s++;
+                        restored++;
                     }
                 }
             }
@@ -351,15 +349,14 @@ namespace WhispererClass
 
                     if (QuestEventManager.Instance.GetEventCurrentStack(QE_WhispererStart.EventUID) < 9)
                     {
-                        var character_knowledge = ch.Inventory.SkillKnowledge;
 						if (_item.ItemID == upgraderID)
 						{
-							Instance.questTriger = 2;
+							Instance.questTrigger = 2;
 							Instance.UpdateQuestProgress(quest);
 						}
-						else if (character_knowledge.IsItemLearned(upgraderID) && Instance.checkAllUpgrades(ch))
+						else if (ch.Inventory.SkillKnowledge.IsItemLearned(upgraderID) && Instance.checkAllUpgrades(ch))
 						{
-							Instance.questTriger = 3;
+							Instance.questTrigger = 3;
 							Instance.UpdateQuestProgress(quest);
 						}
 					}
@@ -410,8 +407,8 @@ namespace WhispererClass
 
 				if (__instance.CurrentTriggerManager is InteractionActivator)
 				{
-					InteractionActivator Close = __instance.CurrentTriggerManager as InteractionActivator;
-					if (Close.BasicInteraction != null && Close.BasicInteraction is InteractionTrainerDialogue)
+					InteractionActivator activator = __instance.CurrentTriggerManager as InteractionActivator;
+					if (activator.BasicInteraction != null && activator.BasicInteraction is InteractionTrainerDialogue)
 					{
 						// Only a trainer dialogue within 2 units of the trainer's spawn point in
 						// the dungeon counts as meeting the trainer.
@@ -428,7 +425,7 @@ namespace WhispererClass
 							}
 							if (QuestEventManager.Instance.GetEventCurrentStack(QE_WhispererStart.EventUID) < 3)
 							{
-								Instance.questTriger = 1;
+								Instance.questTrigger = 1;
 								Instance.UpdateQuestProgress(quest);
 							}
 						}

@@ -19,7 +19,7 @@ namespace AscendedClass
 
         private Dictionary<string, float> PlayerLastHitTimes = new Dictionary<string, float>();
         public static MagesDamageManager Instance;
-        public LocalsManager locale;
+        public LocalsManager locals;
         public bool manaHit;
         public Coroutine[] shatterRegenCO;
         public Coroutine[] unstableCheckCO;
@@ -45,8 +45,8 @@ namespace AscendedClass
             this.bulletType = new int[2];
             this.shatterRegenCO = new Coroutine[2];
             this.unstableCheckCO = new Coroutine[2];
-            this.locale = base.GetComponent<LocalsManager>();
-            if (this.locale == null)
+            this.locals = base.GetComponent<LocalsManager>();
+            if (this.locals == null)
             {
                 Debug.LogError("LOCALE NULL--------- Dodger");
             }
@@ -593,7 +593,7 @@ namespace AscendedClass
 
                 if (_dealerChar.Inventory.SkillKnowledge.IsItemLearned(SpellslingerIDs.boltDrawID) && _weapon is ProjectileWeapon && _weapon.Type != Weapon.WeaponType.Bow)
                 {
-                    int _charSlot = MagesDamageManager.Instance.locale.GetSlot(_dealerChar);
+                    int _charSlot = MagesDamageManager.Instance.locals.GetSlot(_dealerChar);
                     MagesDamageManager.Instance.teleportChar[_charSlot] = __instance;
                 }
             }
@@ -618,7 +618,7 @@ namespace AscendedClass
                     }
 
                     Character character = playerSystem.ControlledCharacter;
-                    int charSlot = MagesDamageManager.Instance.locale.GetSlot(character);
+                    int charSlot = MagesDamageManager.Instance.locals.GetSlot(character);
                     if (character.Inventory.SkillKnowledge.IsItemLearned(SpellslingerIDs.boltDrawID) && character.m_locomotionAllowed == true && MagesDamageManager.Instance.teleportChar[charSlot] != null && character.StatusEffectMngr.HasStatusEffect(SpellslingerIDs.gunReloaderID))
                     {
                         float manaCost = 0f;
@@ -1203,7 +1203,7 @@ namespace AscendedClass
                 {
                     if (_character.Inventory.SkillKnowledge.IsItemLearned(SpellslingerIDs.boltDrawID))
                     {
-                        int _charSlot3 = MagesDamageManager.Instance.locale.GetSlot(_character);
+                        int _charSlot3 = MagesDamageManager.Instance.locals.GetSlot(_character);
                         MagesDamageManager.Instance.StartCoroutine(MagesDamageManager.ShotSpeed(_character, _charSlot3));
                     }
 

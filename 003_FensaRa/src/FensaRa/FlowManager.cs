@@ -31,21 +31,20 @@ namespace FensaRa
             // When the skill is not known, the status is neither added nor removed.
             if (player.Inventory.SkillKnowledge.IsItemLearned(Instance.offHandSpeedID))
             {
-                // True for any of these two-handed types, not only swords. An empty main hand is
-                // none of them.
-                bool isSword = player.CurrentWeapon != null && (player.CurrentWeapon.Type == Weapon.WeaponType.Axe_2H ||
+                // True for any of these two-handed types. An empty main hand is none of them.
+                bool isTwoHanded = player.CurrentWeapon != null && (player.CurrentWeapon.Type == Weapon.WeaponType.Axe_2H ||
                                player.CurrentWeapon.Type == Weapon.WeaponType.FistW_2H ||
                                player.CurrentWeapon.Type == Weapon.WeaponType.Halberd_2H ||
                                player.CurrentWeapon.Type == Weapon.WeaponType.Mace_2H ||
                                player.CurrentWeapon.Type == Weapon.WeaponType.Spear_2H ||
                                player.CurrentWeapon.Type == Weapon.WeaponType.Sword_2H);
 
-                if (!isSword && player.LeftHandWeapon == null)
+                if (!isTwoHanded && player.LeftHandWeapon == null)
                 {
                     // Add and remove must use the same identifier, "FlowStat".
                     player.StatusEffectMngr.AddStatusEffect("FlowStat");
                 }
-                else if (player.LeftHandWeapon != null || isSword)
+                else if (player.LeftHandWeapon != null || isTwoHanded)
                 {
                     player.StatusEffectMngr.RemoveStatusWithIdentifierName("FlowStat");
                 }
@@ -60,11 +59,9 @@ namespace FensaRa
             [HarmonyPrefix]
             public static void Prefix(CharacterInventory __instance, Equipment _itemToEquip, bool _playAnim, ref Character ___m_character)
             {
-                Character character = ___m_character;
-
                 // Only the local player's gear drives the bonus.
                 if (___m_character == null || !___m_character.IsLocalPlayer) { return; }
-                FlowManager.Instance.StartCoroutine(FlowManager.Instance.checkFlow(character));
+                FlowManager.Instance.StartCoroutine(FlowManager.Instance.checkFlow(___m_character));
             }
         }
         [HarmonyPatch(typeof(CharacterInventory), "UnequipItem", new Type[] { typeof(Equipment), typeof(bool) })]
@@ -73,10 +70,8 @@ namespace FensaRa
             [HarmonyPrefix]
             public static void Prefix(CharacterInventory __instance, Equipment _itemToUnequip, bool _playAnim, ref Character ___m_character)
             {
-                Character character = ___m_character;
-
                 if (___m_character == null || !___m_character.IsLocalPlayer) { return; }
-                FlowManager.Instance.StartCoroutine(FlowManager.Instance.checkFlow(character));
+                FlowManager.Instance.StartCoroutine(FlowManager.Instance.checkFlow(___m_character));
             }
         }
         #endregion

@@ -9,7 +9,7 @@ namespace FensaRa
 {
     /// <summary>
     /// Charged heavy attacks, tracked per local player slot. Every array is indexed by
-    /// locale.GetSlot and sized 2, so GetSlot must return 0 or 1.
+    /// locals.GetSlot and sized 2, so GetSlot must return 0 or 1.
     /// </summary>
     public class HeavyManager : MonoBehaviour
     {
@@ -33,13 +33,13 @@ namespace FensaRa
         /// </summary>
         public static HeavyManager Instance;
 
-        LocalsManager locale;
+        LocalsManager locals;
 
         internal void Awake()
         {
             Instance = this;
-            locale = GetComponent<LocalsManager>();
-            if (locale == null)
+            locals = GetComponent<LocalsManager>();
+            if (locals == null)
             {
                 Debug.LogError("LOCALE NULL---------");
             }
@@ -64,7 +64,7 @@ namespace FensaRa
                     // than 1 stamina.
                     if (__instance.CurrentWeapon == null || __instance.CurrentWeapon.Type == Weapon.WeaponType.Bow) { return; }
                     if (__instance.Stats.CurrentStamina < 1) { return; }
-                    int slot = Instance.locale.GetSlot(__instance);
+                    int slot = Instance.locals.GetSlot(__instance);
 
                     // Only one charge runs per slot, so extra attacks while charging start
                     // nothing. The slot is freed at the end of ChargingAttack or by
@@ -90,7 +90,7 @@ namespace FensaRa
                     // Combo follow-ups can be charged too, under the same weapon and stamina rules.
                     if (__instance.CurrentWeapon == null || __instance.CurrentWeapon.Type == Weapon.WeaponType.Bow) { return; }
                     if (__instance.Stats.CurrentStamina < 1) { return; }
-                    int slot = Instance.locale.GetSlot(__instance);
+                    int slot = Instance.locals.GetSlot(__instance);
 
                     if (HeavyManager.Instance.chargeCO[slot] == null)
                     {
@@ -116,10 +116,10 @@ namespace FensaRa
             yield return new WaitForSeconds(0.1f);
             _character.Animator.speed = 0.07f;
             float ticks = 0f;
-            float reseter = 0f;
+            float resetDelay = 0f;
             bool isSpecial = false;
 
-            int idslot = Instance.locale.GetSlot(_character);
+            int idslot = Instance.locals.GetSlot(_character);
 
             float mult = 1f;
             float dur = 0.25f;
@@ -179,11 +179,11 @@ namespace FensaRa
                     Instance.chargingHeavy[idslot] = false;
 
                     // mult is attack speed squared and shortens the fast window. For example,
-                    // speed 1.2 gives mult 1.44, so dur 0.4 becomes reseter of about 0.28 s.
+                    // speed 1.2 gives mult 1.44, so dur 0.4 becomes resetDelay of about 0.28 s.
                     float speed = _character.Stats.GetAmplifiedAttackSpeed(new Tag[0], _character.CurrentWeapon.BaseAttackSpeed);
                     mult = speed * speed;
                     // ReceiveHit and VitalityHit read this flag for extra knockback and damage. It
-                    // stays on for reseter during the fast swing and again after the speed resets.
+                    // stays on for resetDelay during the fast swing and again after the speed resets.
                     heavyAttack[idslot] = true;
 
 
@@ -266,19 +266,19 @@ namespace FensaRa
                         }
                     }
                     _character.Animator.speed = speedy;
-                    reseter = dur / mult;
+                    resetDelay = dur / mult;
                     // Floor of 0.15 s, so high attack speed cannot shrink the window to nothing.
                     // For example, speed 2 gives mult 4, and 0.4 / 4 = 0.1 is raised to 0.15.
-                    if (reseter < 0.15f) { reseter = 0.15f; }
-                    yield return new WaitForSeconds(reseter);
+                    if (resetDelay < 0.15f) { resetDelay = 0.15f; }
+                    yield return new WaitForSeconds(resetDelay);
 
                 }
             }
             ticks = 0f;
             _character.Animator.speed = 1f;
-            // reseter is still 0 for short and partial holds, so their flags clear with no added
+            // resetDelay is still 0 for short and partial holds, so their flags clear with no added
             // delay.
-            yield return new WaitForSeconds(reseter);
+            yield return new WaitForSeconds(resetDelay);
             Instance.heavyAttack[idslot] = false;
             // Clearing the handle lets the next attack start a new charge.
             Instance.chargeCO[idslot] = null;
@@ -301,7 +301,7 @@ namespace FensaRa
                 // An AI hit by a local player's heavy attack takes double knockback.
                 if (__instance.IsAI && _dealerChar.IsLocalPlayer && _dealerChar.Inventory.SkillKnowledge.IsItemLearned(HeavyManager.Instance.heavyHitsID))
                 {
-                    int slot = Instance.locale.GetSlot(_dealerChar);
+                    int slot = Instance.locals.GetSlot(_dealerChar);
                     if (Instance.heavyAttack[slot])
                     {
                         _knockBack = _knockBack * 2f;
@@ -309,7 +309,7 @@ namespace FensaRa
                 }
                 else if (__instance.IsLocalPlayer && __instance.Inventory.SkillKnowledge.IsItemLearned(HeavyManager.Instance.heavyHitsID))
                 {
-                    int slot = Instance.locale.GetSlot(__instance);
+                    int slot = Instance.locals.GetSlot(__instance);
                     if (Instance.chargingHeavy[slot])
                     {
                         _knockBack = _knockBack * 4f;
@@ -332,7 +332,7 @@ namespace FensaRa
                 {
                     if (_dealerChar.Inventory.SkillKnowledge.IsItemLearned(HeavyManager.Instance.heavyHitsID))
                     {
-                        int slot = Instance.locale.GetSlot(_dealerChar);
+                        int slot = Instance.locals.GetSlot(_dealerChar);
                         if (Instance.heavyAttack[slot])
                         {
                             _damage = _damage * 1.4f;

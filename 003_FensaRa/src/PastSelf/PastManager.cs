@@ -55,8 +55,8 @@ namespace PastSelf
                             localChar.Inventory.ReceiveItemReward(this.silverID, 300, true);
                             // The item is destroyed as well as removed from SkillKnowledge, so no
                             // orphan item stays behind.
-                            Item itemFromItemID = localChar.Inventory.SkillKnowledge.GetItemFromItemID(-2076);
-                            ItemManager.Instance.DestroyItem(itemFromItemID.UID);
+                            Item skillItem = localChar.Inventory.SkillKnowledge.GetItemFromItemID(-2076);
+                            ItemManager.Instance.DestroyItem(skillItem.UID);
                             localChar.Inventory.SkillKnowledge.RemoveItem(-2076);
                         }
                 }
@@ -84,18 +84,18 @@ namespace PastSelf
                     return;
                 }
 
-                foreach(int ogSkillID in PastManager.Instance.pastSkills)
+                foreach(int pastSkillID in PastManager.Instance.pastSkills)
                 {
                     // The skill being unlocked is kept, so learning one tutorial skill drops any
                     // others already held.
-                    if(_skill.ItemID != ogSkillID)
+                    if(_skill.ItemID != pastSkillID)
                     {
-                        if (__instance.SkillKnowledge.IsItemLearned(ogSkillID))
+                        if (__instance.SkillKnowledge.IsItemLearned(pastSkillID))
                         {
-                            Debug.Log("REMOVING " + ogSkillID);
-                            Item itemFromItemID = __instance.SkillKnowledge.GetItemFromItemID(ogSkillID);
-                            ItemManager.Instance.DestroyItem(itemFromItemID.UID);
-                            __instance.SkillKnowledge.RemoveItem(ogSkillID);
+                            Debug.Log("REMOVING " + pastSkillID);
+                            Item skillItem = __instance.SkillKnowledge.GetItemFromItemID(pastSkillID);
+                            ItemManager.Instance.DestroyItem(skillItem.UID);
+                            __instance.SkillKnowledge.RemoveItem(pastSkillID);
                         }
                     }
                 }

@@ -22,9 +22,9 @@ namespace Shinobi
         /// </summary>
         public static Dictionary<int, string> Mudras = new Dictionary<int, string>()
         {
-            { -2142, "MudraTenEffect" },
-            { -2143, "MudraChiEffect" },
-            { -2144, "MudraJinEffect" },
+            { MudraTen, "MudraTenEffect" },
+            { MudraChi, "MudraChiEffect" },
+            { MudraJin, "MudraJinEffect" },
         };
     }
     public static class ShinobiBalance

@@ -19,21 +19,21 @@ namespace Shinobi
             bool chi = false;
             bool jin = false;
 
-            string ningTenName = ShinobiIDs.Mudras[ShinobiIDs.MudraTen];
-            string ningChiName = ShinobiIDs.Mudras[ShinobiIDs.MudraChi];
-            string ningJinName = ShinobiIDs.Mudras[ShinobiIDs.MudraJin];
+            string tenEffectName = ShinobiIDs.Mudras[ShinobiIDs.MudraTen];
+            string chiEffectName = ShinobiIDs.Mudras[ShinobiIDs.MudraChi];
+            string jinEffectName = ShinobiIDs.Mudras[ShinobiIDs.MudraJin];
 
             foreach (var effect in effectManager.Statuses)
             {
-                if (effect.IdentifierName == ningTenName)
+                if (effect.IdentifierName == tenEffectName)
                 {
                     ten = true;
                 }
-                if (effect.IdentifierName == ningChiName)
+                if (effect.IdentifierName == chiEffectName)
                 {
                     chi = true;
                 }
-                if (effect.IdentifierName == ningJinName)
+                if (effect.IdentifierName == jinEffectName)
                 {
                     jin = true;
                 }
@@ -55,44 +55,44 @@ namespace Shinobi
             {
                 effectManager.AddStatusEffect(ShinobiIDs.activeJutsu);
             }
-            var af = effectManager.GetStatusEffectOfName(ShinobiIDs.activeJutsu) as LevelStatusEffect;
+            var jutsu = effectManager.GetStatusEffectOfName(ShinobiIDs.activeJutsu) as LevelStatusEffect;
 
             if (Ten)
             {
                 if (Chi)
                 {
                     if (Jin)
-                        af.m_currentLevel = 7;
+                        jutsu.m_currentLevel = 7;
                     else
-                        af.m_currentLevel = 4;
+                        jutsu.m_currentLevel = 4;
                 }
                 else
                 {
                     if (Jin)
-                        af.m_currentLevel = 6;
+                        jutsu.m_currentLevel = 6;
                     else
-                        af.m_currentLevel = 1;
+                        jutsu.m_currentLevel = 1;
                 }
             } else
             {
                 if (Chi)
                 {
                     if (Jin)
-                        af.m_currentLevel = 5;
+                        jutsu.m_currentLevel = 5;
                     else
-                        af.m_currentLevel = 2;
+                        jutsu.m_currentLevel = 2;
                 } else
                 {
                     // With no sign active the level is left as it was; the caller never reaches
                     // this case.
                     if (Jin)
-                        af.m_currentLevel = 3;
+                        jutsu.m_currentLevel = 3;
                 }
             }
             // Both notifications are needed after writing the level field directly, so the manager
             // and the effect react to the new level.
-            af.NotifiyParentManagerOfLevelChange();
-            af.OnLevelHasChanged();
+            jutsu.NotifiyParentManagerOfLevelChange();
+            jutsu.OnLevelHasChanged();
         }
 
         [HarmonyPatch(typeof(StatusEffectManager), "AddStatusEffect", new Type[] { typeof(StatusEffect), typeof(Character), typeof(string[]) })]

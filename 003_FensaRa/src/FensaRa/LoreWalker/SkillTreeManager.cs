@@ -87,16 +87,16 @@ namespace FensaRa.LoreWalker
         private static string LoreWalkerDynamicHint()
         {
             System.Random ran = new System.Random();
-            string intermediate = "";
+            string hint = "";
             // The integer overload excludes the upper bound, so hints are 2 to 7 words long.
-            int SentenceLength = UnityEngine.Random.Range(2, 8);
-            for (int i = 0; i < SentenceLength; i++)
+            int wordCount = UnityEngine.Random.Range(2, 8);
+            for (int i = 0; i < wordCount; i++)
             {
                 // Picks are independent, so a word can repeat. Each word is followed by a space,
                 // so a 3-word hint looks like "Time... Lore... Time... " with a trailing space.
-                intermediate = intermediate + (LoreHints[ran.Next(LoreHints.Count)]) +" ";
+                hint = hint + (LoreHints[ran.Next(LoreHints.Count)]) +" ";
             }
-            return intermediate;
+            return hint;
         }
         
         [HarmonyPatch(typeof(SkillUnlockRequirementDisplay), nameof(SkillUnlockRequirementDisplay.RefreshDisplay), new Type[] { typeof(SkillTreeSlotDisplay)})]

@@ -4,7 +4,7 @@ using Xunit;
 using Types = DamageType.Types;
 
 /// <summary>
-/// J19 Soul Mage and J20 Spellslinger: skills learned, items used and hits dealt as the game does.
+/// Soul Mage and Spellslinger: skills learned, items used and hits dealt as the game does.
 /// </summary>
 [Collection("Game")]
 public class AscendedTests
@@ -83,7 +83,7 @@ public class AscendedTests
     }
 
     [Fact]
-    public void J19_SoulbindTradesHealthAndStaminaForManaPoints()
+    public void SoulbindTradesHealthAndStaminaForManaPoints()
     {
         Character player = Player(0f, Soulbind);
         Assert.Equal(250f, player.Stats.MaxMana);
@@ -300,7 +300,7 @@ public class AscendedTests
     }
 
     [Fact]
-    public void J20_QuickDrawShotCostsManaSpendsTheBulletAndReloads()
+    public void QuickDrawShotCostsManaSpendsTheBulletAndReloads()
     {
         Character player = Slinger(100f, out _);
 

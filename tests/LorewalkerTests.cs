@@ -82,7 +82,7 @@ public class LorewalkerTests
     }
 
     [Fact]
-    public void J16_HiddenSkillShowsRiddleAndRefusesClick()
+    public void HiddenSkillShowsRiddleAndRefusesClick()
     {
         Character player = Start(out _);
         SkillTreeSlotDisplay slot = Slot(player);
@@ -121,7 +121,7 @@ public class LorewalkerTests
     }
 
     [Fact]
-    public void J17_AlterTimeRewindsWhenTrackerRunsOut()
+    public void AlterTimeRewindsWhenTrackerRunsOut()
     {
         Character player = Start(out _);
         Skill alter = Learn(player, -2121, 60f);
@@ -318,7 +318,7 @@ public class LorewalkerTests
     }
 
     [Fact]
-    public void J18_PlagueTickDealsHalfAPoint()
+    public void PlagueTickDealsHalfAPoint()
     {
         Character player = Start(out Character ai);
         Infect(player, ai, "PlagueDStability");

@@ -5,7 +5,7 @@ using UnityEngine.SceneManagement;
 using Xunit;
 
 /// <summary>
-/// Brewing, Flow, heavy attacks, past self, unlearning and ninjutsu (J10 to J15).
+/// Brewing, Flow, heavy attacks, past self, unlearning and ninjutsu.
 /// </summary>
 [Collection("Game")]
 public class SkillTests
@@ -63,7 +63,7 @@ public class SkillTests
     }
 
     [Fact]
-    public void J10_RecipeBrewsFromFirstReagentOption()
+    public void RecipeBrewsFromFirstReagentOption()
     {
         Character player = NewPlayer();
         Brew(player, 3, 2, 2);
@@ -78,7 +78,7 @@ public class SkillTests
     [InlineData(2, 2, 1, 2, 0, 0, 1, null)]
     [InlineData(3, 0, 0, 3, 0, 0, 0, "Missing an Empty Vial")]
     [InlineData(2, 1, 1, 2, 1, 1, 0, "Not enough reagents.")]
-    public void J10_BrewFallsBackOrRefuses(int _reagent1, int _reagent2, int _vials, int _left1, int _left2, int _vialsLeft, int _tonics, string _message)
+    public void BrewFallsBackOrRefuses(int _reagent1, int _reagent2, int _vials, int _left1, int _left2, int _vialsLeft, int _tonics, string _message)
     {
         Character player = NewPlayer();
         Brew(player, _reagent1, _reagent2, _vials);
@@ -93,7 +93,7 @@ public class SkillTests
     [Theory]
     [InlineData(BonusSeed, 2)]
     [InlineData(0, 1)]
-    public void J10_BonusCraftGivesSeededExtraCopy(int _seed, int _tonics)
+    public void BonusCraftGivesSeededExtraCopy(int _seed, int _tonics)
     {
         Character player = NewPlayer();
         Learn(player, BonusCraft);
@@ -105,7 +105,7 @@ public class SkillTests
     }
 
     [Fact]
-    public void J10_InstantPotionRefusedUnderItsCooldown()
+    public void InstantPotionRefusedUnderItsCooldown()
     {
         Character player = NewPlayer();
         ResourcesPrefabManager.Instance.AddItemPrefab<Item>(InstaPot, "Instant potion").IsDrink = true;
@@ -124,7 +124,7 @@ public class SkillTests
     [Theory]
     [InlineData(true, 2)]
     [InlineData(false, 1)]
-    public void J10_CraftingMenuDrinkRollsBonus(bool _isDrink, int _copies)
+    public void CraftingMenuDrinkRollsBonus(bool _isDrink, int _copies)
     {
         Character player = NewPlayer();
         Learn(player, BonusCraft);
@@ -138,7 +138,7 @@ public class SkillTests
     }
 
     [Fact]
-    public void J11_FlowOnWithOneHandedWeaponAndEmptyLeftHand()
+    public void FlowOnWithOneHandedWeaponAndEmptyLeftHand()
     {
         Character player = NewPlayer();
         Equip(player, Sword, Weapon.WeaponType.Sword_1H);
@@ -151,7 +151,7 @@ public class SkillTests
     }
 
     [Fact]
-    public void J11_FlowFollowsLeftHandAndTwoHandedWeapons()
+    public void FlowFollowsLeftHandAndTwoHandedWeapons()
     {
         Character player = NewPlayer();
         Learn(player, FlowManager.Instance.offHandSpeedID);
@@ -207,7 +207,7 @@ public class SkillTests
     }
 
     [Fact]
-    public void J12_FullChargeHitsAIHarderInFastWindow()
+    public void FullChargeHitsAIHarderInFastWindow()
     {
         var (player, sword, ai) = HeavySetup();
         HoldAttack(player, 1.5f);
@@ -225,7 +225,7 @@ public class SkillTests
     }
 
     [Fact]
-    public void J12_HitWhileChargingKnocksHarderAndStopsCharge()
+    public void HitWhileChargingKnocksHarderAndStopsCharge()
     {
         var (player, sword, ai) = HeavySetup();
         Weapon club = Equip(ai, Sword + 3, Weapon.WeaponType.Mace_1H);
@@ -245,7 +245,7 @@ public class SkillTests
     [Theory]
     [InlineData(Weapon.WeaponType.Bow, 100f)]
     [InlineData(Weapon.WeaponType.Sword_1H, 0.5f)]
-    public void J12_BowOrNoStaminaNeverCharges(Weapon.WeaponType _type, float _stamina)
+    public void BowOrNoStaminaNeverCharges(Weapon.WeaponType _type, float _stamina)
     {
         var (player, sword, ai) = HeavySetup(_type);
         player.Stats.CurrentStamina = _stamina;
@@ -256,7 +256,7 @@ public class SkillTests
     }
 
     [Fact]
-    public void J12_UnarmedComboFollowUpNeverChargesAndLeavesTheSlotFree()
+    public void UnarmedComboFollowUpNeverChargesAndLeavesTheSlotFree()
     {
         var (player, sword, ai) = HeavySetup();
         player.Inventory.UnequipItem(sword, false);
@@ -276,7 +276,7 @@ public class SkillTests
     [Theory]
     [InlineData(0.2f, 0f)]
     [InlineData(0.4f, 3f)]
-    public void J12_ShortHoldsCostLittleAndGiveNoBonus(float _seconds, float _staminaCost)
+    public void ShortHoldsCostLittleAndGiveNoBonus(float _seconds, float _staminaCost)
     {
         var (player, sword, ai) = HeavySetup();
         HoldAttack(player, _seconds);
@@ -292,7 +292,7 @@ public class SkillTests
     [Theory]
     [InlineData("CierzoTutorial", false)]
     [InlineData("Berg", true)]
-    public void J13_TutorialUnlockRemovesOtherPastSkills(string _scene, bool _kept)
+    public void TutorialUnlockRemovesOtherPastSkills(string _scene, bool _kept)
     {
         Character player = NewPlayer(_scene);
         Item first = Learn(player, -2071);
@@ -309,7 +309,7 @@ public class SkillTests
     [Theory]
     [InlineData("CierzoNewTerrain", 300)]
     [InlineData("Berg", 0)]
-    public void J13_CierzoSwapsPastSkillForSilver(string _scene, int _silver)
+    public void CierzoSwapsPastSkillForSilver(string _scene, int _silver)
     {
         Character player = NewPlayer(_scene);
         Learn(player, -2076);
@@ -320,7 +320,7 @@ public class SkillTests
     }
 
     [Fact]
-    public void J14_TimelineLearnedAndUnlearned()
+    public void TimelineLearnedAndUnlearned()
     {
         Character player = NewPlayer();
         foreach (string status in new[] { "ActiveTimeline", "timeline2plague", "timeline3survive" })
@@ -338,7 +338,7 @@ public class SkillTests
     [InlineData(-2001)]
     [InlineData(-2002)]
     [InlineData(-2003)]
-    public void J14_UnlearningWhispererPathRemovesInsanity(int _skillID)
+    public void UnlearningWhispererPathRemovesInsanity(int _skillID)
     {
         Character player = NewPlayer();
         Item skill = Learn(player, _skillID);
@@ -349,7 +349,7 @@ public class SkillTests
     }
 
     [Fact]
-    public void J15_NinjutsuCostsAQuarterOfItsStamina()
+    public void NinjutsuCostsAQuarterOfItsStamina()
     {
         Character player = NewPlayer();
         var ninjutsu = (LevelAttackSkill)ItemManager.Instance.GenerateItemNetwork(-2141);
@@ -368,7 +368,7 @@ public class SkillTests
     [InlineData(5, "Chi", "Jin")]
     [InlineData(6, "Jin", "Ten")]
     [InlineData(7, "Ten", "Jin", "Chi")]
-    public void J15_HandSignsSetJutsuLevel(int _level, params string[] _signs)
+    public void HandSignsSetJutsuLevel(int _level, params string[] _signs)
     {
         Character player = NewPlayer();
         foreach (string sign in _signs)

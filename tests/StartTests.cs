@@ -17,7 +17,7 @@ public class StartTests
     }
 
     [Fact]
-    public void J1_PluginStartsManagersPatchesAttributesAndPacks()
+    public void PluginStartsManagersPatchesAttributesAndPacks()
     {
         Assert.Contains("Trainers of Selrerex awake", GameFixture.Logs);
         Assert.Contains("Trainers of Selrerex - Loaded", GameFixture.Logs);
@@ -60,14 +60,14 @@ public class StartTests
     }
 
     [Fact]
-    public void J2_WhispererClassAwakes()
+    public void WhispererClassAwakes()
     {
         Assert.NotNull(WhispererClass.WhispererBaseClass.Instance);
         Assert.Contains("Whisperer Class=> killing old versions", GameFixture.Logs);
     }
 
     [Fact]
-    public void J3_AscendedClassAwakes()
+    public void AscendedClassAwakes()
     {
         Assert.NotNull(AscendedClass.AscendedBaseClass.Instance);
         Assert.Contains("Ascended Classkilling old versions", GameFixture.Logs);

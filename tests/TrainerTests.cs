@@ -91,7 +91,7 @@ public class TrainerTests
     }
 
     [Fact]
-    public void J4_CierzoApothecaryOffersTrainingFirstThenQuestions()
+    public void CierzoApothecaryOffersTrainingFirstThenQuestions()
     {
         Character trainer = Spawn(TrainerIDs.grandCierzo, SLPackIDs.apotSLPack);
 
@@ -101,7 +101,7 @@ public class TrainerTests
     }
 
     [Fact]
-    public void J4_SoulMageOffersQuestionsThenTrainingLast()
+    public void SoulMageOffersQuestionsThenTrainingLast()
     {
         Character trainer = Spawn(TrainerIDs.soulMage, SLPackIDs.ascendSLPack);
 
@@ -113,7 +113,7 @@ public class TrainerTests
     }
 
     [Fact]
-    public void J4_WhispererMainTrainerGetsAstralMaterialOneSecondLater()
+    public void WhispererMainTrainerGetsAstralMaterialOneSecondLater()
     {
         Character trainer = Spawn(TrainerIDs.whisperMain, SLPackIDs.madSLPack);
         Renderer Part(string _name)
@@ -138,7 +138,7 @@ public class TrainerTests
     }
 
     [Fact]
-    public void J5_CierzoSpawnsIntroTrainerOneSecondAfterLoad()
+    public void CierzoSpawnsIntroTrainerOneSecondAfterLoad()
     {
         Settle();
         GameFixture.StartScene("CierzoNewTerrain", new Vector3(1420f, 5f, 1800f));
@@ -153,7 +153,7 @@ public class TrainerTests
     [Theory]
     [InlineData(true)]
     [InlineData(false)]
-    public void J5_ChersoneseSpawnsLoreWalkerOnlyWithQuestEvent(bool _hasEvent)
+    public void ChersoneseSpawnsLoreWalkerOnlyWithQuestEvent(bool _hasEvent)
     {
         if (_hasEvent)
         {
@@ -183,7 +183,7 @@ public class TrainerTests
     [Theory]
     [InlineData("Berg", false)]
     [InlineData("CierzoNewTerrain", true)]
-    public void J5_OtherSceneOrRemoteHostSpawnsNothing(string _scene, bool _remoteHost)
+    public void OtherSceneOrRemoteHostSpawnsNothing(string _scene, bool _remoteHost)
     {
         Character host = Settle();
         if (_remoteHost)
@@ -211,7 +211,7 @@ public class TrainerTests
     }
 
     [Fact]
-    public void J6_RevealSoulNearConfluxSummonsSoulMageTwoSecondsLater()
+    public void RevealSoulNearConfluxSummonsSoulMageTwoSecondsLater()
     {
         Settle();
         Character player = GameFixture.StartScene(Conflux, SoulMagePos + new Vector3(49f, 0f, 0f));
@@ -233,7 +233,7 @@ public class TrainerTests
     [InlineData("Berg", 0f, 1, false)]
     [InlineData(Conflux, 0f, 0, false)]
     [InlineData(Conflux, 0f, 1, true)]
-    public void J6_RevealSoulFarOtherSceneNoManaOrAISummonsNothing(string _scene, float _distance, int _manaPoints, bool _ai)
+    public void RevealSoulFarOtherSceneNoManaOrAISummonsNothing(string _scene, float _distance, int _manaPoints, bool _ai)
     {
         Settle();
         Character caster = GameFixture.StartScene(_scene, SoulMagePos + new Vector3(0f, 0f, _distance));

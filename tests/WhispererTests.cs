@@ -7,7 +7,7 @@ using Xunit;
 
 /// <summary>
 /// The Mad Whisperer's hidden trainers and skull alerts, the whispering skull's rules and the Mad
-/// Calling quest (J7, J8, J9).
+/// Calling quest.
 /// </summary>
 [Collection("Game")]
 public class WhispererTests
@@ -58,7 +58,7 @@ public class WhispererTests
     }
 
     [Fact]
-    public void J7_SkullInDungeon3SpawnsMainTrainerAndAlerts()
+    public void SkullInDungeon3SpawnsMainTrainerAndAlerts()
     {
         Character player = Start("Chersonese_Dungeon3", Vector3.zero, 1);
 
@@ -80,7 +80,7 @@ public class WhispererTests
     [InlineData("AntiqueFieldDungeonsSmall", 0f, 0f, 1, true, 0, "jalrivan.madwhisper.upgrader.5")]
     [InlineData("ChersoneseDungeonsSmall", 0f, 0f, 0, false, 0, "jalrivan.madwhisper.mystery")]
     [InlineData("ChersoneseDungeonsSmall", 1199f, -1f, 1, true, 1, "jalrivan.madwhisper.mystery", "jalrivan.madwhisper.special.1")]
-    public void J7_HiddenTrainersFollowSceneUpgraderAndPosition(string _scene, float _x, float _z, int _skulls, bool _upgrader, int _alerts, params string[] _trainers)
+    public void HiddenTrainersFollowSceneUpgraderAndPosition(string _scene, float _x, float _z, int _skulls, bool _upgrader, int _alerts, params string[] _trainers)
     {
         Character player = Start(_scene, new Vector3(_x, 0f, _z), _skulls, _upgrader ? new[] { Upgrader } : new int[0]);
 
@@ -95,7 +95,7 @@ public class WhispererTests
     /// once per scene load.
     /// </summary>
     [Fact]
-    public void J7_NearbyAlertFiresOnceNearAMarker()
+    public void NearbyAlertFiresOnceNearAMarker()
     {
         Character player = Start("ChersoneseNewTerrain", Vector3.zero, 1);
         PlayerLoop.Run(5.1f);
@@ -113,7 +113,7 @@ public class WhispererTests
     [Theory]
     [InlineData(true)]
     [InlineData(false)]
-    public void J8_DropRefusedOnlyWithPassive(bool _passive)
+    public void DropRefusedOnlyWithPassive(bool _passive)
     {
         Character player = Start("Berg", Vector3.zero, 1, _passive ? new[] { Passive } : new int[0]);
 
@@ -125,7 +125,7 @@ public class WhispererTests
     }
 
     [Fact]
-    public void J8_SellingSkullRemovesPassive()
+    public void SellingSkullRemovesPassive()
     {
         Character player = Start("Berg", Vector3.zero, 1, Passive);
         var shop = new ShopMenu { LocalCharacter = player };
@@ -147,7 +147,7 @@ public class WhispererTests
     [InlineData(0, true, false, 1)]
     [InlineData(1, true, true, 1)]
     [InlineData(3, false, false, 3)]
-    public void J8_OneSkullKeptWithPassive(int _skulls, bool _passive, bool _equipSkull, int _expected)
+    public void OneSkullKeptWithPassive(int _skulls, bool _passive, bool _equipSkull, int _expected)
     {
         Character player = Start("Berg", Vector3.zero, _skulls, _passive ? new[] { Passive } : new int[0]);
         if (_equipSkull)
@@ -165,7 +165,7 @@ public class WhispererTests
     }
 
     [Fact]
-    public void J8_LearningPassiveInChersoneseDungeonsSmallFadesAndClearsAI()
+    public void LearningPassiveInChersoneseDungeonsSmallFadesAndClearsAI()
     {
         Character player = Start("ChersoneseDungeonsSmall", new Vector3(100f, 0f, 0f), 1);
         Character near = CharacterManager.Instance.SpawnCharacter("Near", false, new Vector3(104f, 0f, 0f));
@@ -194,7 +194,7 @@ public class WhispererTests
     [InlineData("Emercar_Dungeon4", "The skull seems silent", Upgrader, -2006)]
     [InlineData("Berg", "The skull seems silent", Upgrader, -2005, -2014, -2008, -2013)]
     [InlineData("Berg", "The whispers seem to be planning", Upgrader, -2005, -2014, -2008, -2013, -2017)]
-    public void J8_SkullDescriptionFollowsSceneAndUpgrades(string _scene, string _start, params int[] _skills)
+    public void SkullDescriptionFollowsSceneAndUpgrades(string _scene, string _start, params int[] _skills)
     {
         Character player = Start(_scene, Vector3.zero, 1, _skills);
         Item skull = player.Inventory.GetOwnedItems(Skull)[0];
@@ -205,7 +205,7 @@ public class WhispererTests
     }
 
     [Fact]
-    public void J9_MadCallingWalksFromPickupToCompletion()
+    public void MadCallingWalksFromPickupToCompletion()
     {
         QuestEventManager.Instance.RemoveEvent(QuestEvent);
         Character player = Start("Berg", Vector3.zero, 0);
